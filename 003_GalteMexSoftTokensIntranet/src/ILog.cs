@@ -1,0 +1,9 @@
+using System;
+
+namespace GalteMex.SoftTokens.Intranet
+{
+	public interface ILog
+	{
+        void debug(string format, params Object[] parms);
+	}
+}
