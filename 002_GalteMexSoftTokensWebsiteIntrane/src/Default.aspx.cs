@@ -22,7 +22,7 @@ using GalteMex.SoftTokens.Hosted.Request;
 
 namespace GalteMex.SoftTokens.Website.Intranet
 {
-    public class Default : GalteMex.SoftTokens.Intranet.BasePage, ILog
+    public class Default : GalteMex.SoftTokens.Website.Intranet.BasePage, ILog
     {
         private const string JQUERY_AJAX_REQUEST = "XMLHttpRequest";
         private const string ACTION_SMS = "sms";
@@ -1005,6 +1005,7 @@ namespace GalteMex.SoftTokens.Website.Intranet
 
                 debug("-Init: {0}", action ?? "<empty action>");
             }
+            catch (System.Threading.ThreadAbortException) { throw; }
             catch (Exception ex)
             {
                 var first = ex;

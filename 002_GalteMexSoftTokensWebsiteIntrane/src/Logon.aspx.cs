@@ -317,12 +317,12 @@ namespace GalteMex.SoftTokens.Website.Intranet
                 // which credential to ask for: "otp", "password" or "both".
                 if (logonUser != "" && logonPassword == null)
                 {
-                    if (globalState.authMode == AuthMode.AppUserOnly)
+                    if (globalState.authMode == AuthMode.Token)
                     {
                         SendJsonResponse(new SendResponse { Result = true, Message = "otp" });
                         return;
                     }
-                    else if (globalState.authMode == AuthMode.ActiveDirOnly)
+                    else if (globalState.authMode == AuthMode.Domain)
                     {
                         SendJsonResponse(new SendResponse { Result = true, Message = "password" });
                         return;
@@ -359,12 +359,12 @@ namespace GalteMex.SoftTokens.Website.Intranet
                                 SendJsonResponse(new SendResponse { Result = true, Message = "password" });
                                 return;
                             }
-                            if (globalState.authMode == AuthMode.AppUserOrPass)
+                            if (globalState.authMode == AuthMode.Adaptive)
                             {
                                 SendJsonResponse(new SendResponse { Result = true, Message = "otp" });
                                 return;
                             }
-                            else if (globalState.authMode == AuthMode.AppUserThenPass)
+                            else if (globalState.authMode == AuthMode.Mixed)
                             {
                                 SendJsonResponse(new SendResponse { Result = true, Message = "both" });
                                 return;
@@ -383,11 +383,11 @@ namespace GalteMex.SoftTokens.Website.Intranet
                 {
                     try
                     {
-                        if(globalState.authMode == AuthMode.AppUserOnly)
+                        if(globalState.authMode == AuthMode.Token)
                         {
                             logonType = "token";
                         }
-                        else if (globalState.authMode == AuthMode.ActiveDirOnly)
+                        else if (globalState.authMode == AuthMode.Domain)
                         {
                             logonType = "password";
                         }
@@ -420,11 +420,11 @@ namespace GalteMex.SoftTokens.Website.Intranet
                             }
                             else
                             {
-                                if (globalState.authMode == AuthMode.AppUserThenPass)
+                                if (globalState.authMode == AuthMode.Mixed)
                                 {
                                     logonType = "both";
                                 }
-                                else if (globalState.authMode == AuthMode.AppUserOrPass)
+                                else if (globalState.authMode == AuthMode.Adaptive)
                                 {
                                     logonType = "token";
                                 }

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using GalteMex.ActiveDirectory.Library;
-using GalteMex.ActiveDirectory.Library.Migration;
 
 namespace GalteMex.SoftTokens.Intranet {
 	[Serializable]

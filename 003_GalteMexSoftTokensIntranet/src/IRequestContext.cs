@@ -188,12 +188,12 @@ namespace GalteMex.SoftTokens.Intranet
 
     public enum DeliveryMethod
     {
-        SEND_SMS,
+        Sms,
 
         /// <summary>
         /// App must be configured with SMTP settings.
         /// </summary>
-        SEND_EMAIL
+        Email
     }
 	
 	public struct GroupUserTokens

@@ -312,7 +312,7 @@ namespace GalteMex.SoftTokens.Intranet
 		public static void SendSMSviaHosted(string mobnumber, string text)
 		{
 			string hostedSmsCustomerID = Config.AppSettings["SMS Hosted customer id"];
-			string hostedURL = "http://203.0.113.10/" + hostedSmsCustomerID;
+			string hostedURL = (Config.AppSettings["SMS Hosted server"] ?? "http://203.0.113.10/") + hostedSmsCustomerID;
 
 			hostedURL += "?to=" + HttpUtility.UrlEncode(mobnumber);
 			hostedURL += "&message=" + text;

@@ -1,0 +1,13 @@
+<%@ Page Language="C#" AutoEventWireup="true" Inherits="GalteMex.SoftTokens.Website.Intranet.Errors.ErrorNoGalteMexInstallation" %>
+<!DOCTYPE html>
+<html>
+<head><meta charset="utf-8" /><title>Translate(errorHasOccured)</title><style> body { font-family: sans-serif; margin: 1em 2em; } </style></head>
+<body>
+  <form id="form1" runat="server">
+  <h1>Translate(errInstallTitle)</h1>
+  <p>Translate(errInstallIssue)</p>
+  <p>Domain: <%= HttpUtility.HtmlEncode(DomainName) %></p>
+  <p>Translate(errSysadmin)</p>
+  </form>
+</body>
+</html>

@@ -1,0 +1,1 @@
+<%@ Application Language="C#" Inherits="GalteMex.SoftTokens.Website.Intranet.Global" %>

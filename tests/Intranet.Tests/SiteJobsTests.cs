@@ -1,0 +1,139 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Intranet.Tests
+{
+    /// <summary>Starts the site (stubs/site/site.sh: nginx + fastcgi-mono-server4) unless it already runs.</summary>
+    public sealed class RunningSite : IDisposable
+    {
+        public const string Url = "http://localhost:8080/";
+        public readonly string Root;
+        private readonly bool started;
+
+        public RunningSite()
+        {
+            Root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(Root, "Security.slnx"))) Root = Path.GetDirectoryName(Root);
+            if (Run("status") != 0) { Assert.Equal(0, Run("start")); started = true; }
+        }
+
+        private int Run(string verb)
+        {
+            using (var p = Process.Start(new ProcessStartInfo("bash", "stubs/site/site.sh " + verb) { WorkingDirectory = Root, UseShellExecute = false }))
+            {
+                p.WaitForExit();
+                return p.ExitCode;
+            }
+        }
+
+        public void Dispose() { if (started) Run("stop"); }
+    }
+
+    /// <summary>The test-mode jobs, tried over HTTP as the page's client does: form fields,
+    /// X-Requested-With and the session id from the page, cookies kept.</summary>
+    public class SiteJobsTests : IClassFixture<RunningSite>
+    {
+        private readonly RunningSite site;
+        private readonly CookieContainer cookies = new CookieContainer();
+        private readonly HttpClient http;
+
+        public SiteJobsTests(RunningSite site)
+        {
+            this.site = site;
+            http = new HttpClient(new HttpClientHandler { CookieContainer = cookies }) { BaseAddress = new Uri(RunningSite.Url), Timeout = TimeSpan.FromMinutes(2) };
+        }
+
+        private string Get(string path) => http.GetStringAsync(path).Result;
+
+        private string Post(string path, string action, string sessionId = null, params string[] fields)
+        {
+            string sid = Regex.Match(Get(path), "var sessionID = '([^']*)'").Groups[1].Value;
+            var form = new List<KeyValuePair<string, string>> { Kv("action", action), Kv("sessionID", sessionId ?? sid) };
+            for (int i = 0; i < fields.Length; i += 2) form.Add(Kv(fields[i], fields[i + 1]));
+            var req = new HttpRequestMessage(HttpMethod.Post, path) { Content = new FormUrlEncodedContent(form) };
+            req.Headers.Add("X-Requested-With", "XMLHttpRequest");
+            return http.SendAsync(req).Result.Content.ReadAsStringAsync().Result;
+        }
+
+        private static KeyValuePair<string, string> Kv(string k, string v) => new KeyValuePair<string, string>(k, v);
+
+        [Fact]
+        public void Job1_DefaultShowsFlags_PathInfoChangesThem()
+        {
+            string page = Get("Default.aspx");
+            Assert.Contains("<b id=\"userName\">Test Token</b>", page);
+            Assert.Contains("id=\"textFlagUsesPIN\" name=\"textFlagUsesPIN\" value=\"1\"", page);
+            Assert.Contains("<h1>Token portal</h1>", page);
+            Assert.DoesNotContain("Translate(", page);
+
+            page = Get("Default.aspx/name/Bob/uses_pin/false/email/bob@example@com/has_existing_tokens/false");
+            Assert.Contains("<b id=\"userName\">Bob</b>", page);
+            Assert.Contains("id=\"textFlagUsesPIN\" name=\"textFlagUsesPIN\" value=\"0\"", page);
+            Assert.Contains("<span id=\"userEmail\">bob@example.com</span>", page);
+            Assert.Contains("<span id=\"hasTokens\">False</span>", page);
+        }
+
+        [Theory]
+        [InlineData("", "display-qrcode", "", "", "{\"Result\":true,\"Message\":\"Test_QRCodeBase64\"}")]
+        [InlineData("/sms_available/true", "sms", "mobile", "0499 111", "{\"Result\":true,\"Message\":\"The token link was sent by SMS to 0499 111\"}")]
+        [InlineData("/sms_available/true/mobile_editable/false/mobile/0488", "sms", "mobile", "0499", "{\"Result\":true,\"Message\":\"The token link was sent by SMS to 0488\"}")]
+        [InlineData("", "email", "email", "bob@example.com", "{\"Result\":true,\"Message\":\"The token link was sent by e-mail to bob@example.com\"}")]
+        [InlineData("", "feedback-yes", "", "", "{\"Result\":true,\"Message\":\"Thank you: your token is activated.\"}")]
+        [InlineData("", "feedback-no", "textFeedback", "no", "{\"Result\":true,\"Message\":\"Feedback received.\"}")]
+        [InlineData("", "manage-get", "", "", "{\"Result\":true,\"Message\":\"{\\u0027tokenData\\u0027:[],\\u0027userData\\u0027:null}\"}")]
+        [InlineData("", "manage-unassign-S1", "", "", "{\"Result\":false,\"Message\":\"The token could not be unassigned.\"}")]
+        [InlineData("", "manage-enable-S1", "", "", "{\"Result\":false,\"Message\":\"The token could not be enabled.\"}")]
+        [InlineData("", "manage-disable-S1", "", "", "{\"Result\":false,\"Message\":\"The token could not be disabled.\"}")]
+        [InlineData("", "manage-pin-S1 1234", "", "", "{\"Result\":false,\"Message\":\"The PIN could not be set.\"}")]
+        [InlineData("/sms_available/false", "sms", "mobile", "0499", "{\"Result\":false,\"Message\":\"Unable to complete the action.\"}")]
+        public void Job2_EachActionAnswersAsTheTestContextMakesIt(string pathInfo, string action, string field, string value, string json)
+        {
+            Assert.Equal(json, Post("Default.aspx" + pathInfo, action, null, field, value));
+        }
+
+        [Fact]
+        public void Job2_MailSendsBothMessages()
+        {
+            string mailDir = Path.Combine(site.Root, "stubs/run/site/mail");
+            var before = Directory.GetFiles(mailDir).Length;
+            Assert.Equal("sSuccessfully sent.", Post("Default.aspx", "mail", null, "shipName", "Bob", "shipAddr", "1 Road", "shipPhone", "123", "shipEmployee", "E77", "emailAddr", "bob@example.com"));
+            var mails = Directory.GetFiles(mailDir).OrderBy(f => f).Skip(before).Select(File.ReadAllText).ToList();
+            Assert.Equal(2, mails.Count);
+            Assert.Contains("To: bob@example.com", mails[0]);
+            Assert.Contains("To: helpdesk@example.com", mails[1]);
+            Assert.Contains("Employee: E77", mails[1]);
+            Assert.Equal("fPlease fill in the name, address, phone number and employee number.", Post("Default.aspx", "mail", null, "shipName", "Bob"));
+        }
+
+        [Fact]
+        public void Job2_LogoutClearsTheCookies()
+        {
+            Get("Default.aspx");
+            Assert.NotEmpty(cookies.GetCookies(http.BaseAddress).Cast<Cookie>());
+            var resp = http.PostAsync("Default.aspx", new FormUrlEncodedContent(new[] { Kv("action", "logout") })).Result;
+            Assert.Equal(HttpStatusCode.OK, resp.StatusCode);
+            Assert.Empty(cookies.GetCookies(http.BaseAddress).Cast<Cookie>());
+        }
+
+        [Fact]
+        public void Job3_WrongSessionIdIsRefused()
+        {
+            string reply = Post("Default.aspx", "feedback-yes", "not-the-session");
+            Assert.StartsWith("<!DOCTYPE html>", reply.TrimStart());
+            Assert.DoesNotContain("\"Result\"", reply);
+        }
+
+        [Fact]
+        public void Job4_UnknownActionSaysUnableToComplete()
+        {
+            Assert.Equal("{\"Result\":false,\"Message\":\"Unable to complete the action.\"}", Post("Default.aspx", "no-such-action"));
+        }
+    }
+}
