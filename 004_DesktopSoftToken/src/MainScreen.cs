@@ -1108,6 +1108,7 @@ namespace DesktopSoftToken
         {
 
             String path = Path.Combine(DesktopSoftTokenProgram.UserDataPath, "log.txt");
+            Directory.CreateDirectory(DesktopSoftTokenProgram.UserDataPath);
 
             using (StreamWriter outputFile = new StreamWriter(path, false))
             {

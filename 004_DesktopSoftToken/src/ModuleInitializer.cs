@@ -8,6 +8,7 @@ namespace DesktopSoftToken
     {
         private static ResolveEventHandler ah;
 
+        [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void SetHandler()
         {
             // Resolves DotNetZip and Newtonsoft.Json from embedded resources when normal probing
