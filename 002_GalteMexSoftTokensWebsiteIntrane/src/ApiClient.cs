@@ -214,6 +214,9 @@ namespace GalteMex.SoftTokens.Website.Intranet
 
                 response = APICallInner(method, arguments, calltype, false);
 
+                // A plain-text answer, such as anonverifyotp's "Verified OK", is the reply itself.
+                if (response.Length > 0 && response[0] != '{' && response.IndexOf("Exception", StringComparison.OrdinalIgnoreCase) < 0) break;
+
                 Dictionary<string, string> outputVars = ParseApiJson(response);
 
                 // The failed session is passed on so UpdateSession can skip renewal if another
@@ -394,6 +397,7 @@ namespace GalteMex.SoftTokens.Website.Intranet
                             Stream respStream = resp.GetResponseStream();
 
                             byte[] respBytes = ReadStream(respStream);
+                            resp.Close();
                             // The response is decoded as ASCII, so any non-ASCII byte becomes '?'.
                             return Encoding.ASCII.GetString(respBytes);
                         }
