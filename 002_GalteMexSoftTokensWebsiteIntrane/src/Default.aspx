@@ -21,6 +21,7 @@
     &middot; existing tokens: <span id="hasTokens"><%= RequestContext.HasExistingTokens %></span>
     &middot; demo KEK: <span id="demoKek"><%= RequestContext.UsingDemoKEK %></span>
     &middot; provisioning allowed: <span id="allowProvisioning"><%= RequestContext.AllowProvisioning %></span></p>
+  <% if (!RequestContext.AllowProvisioning) { %><p id="noMoreProvisioning">Translate(noMoreProvisioning)</p><% } %>
   <% } %>
 
   <!-- The page's flags, as its class sets them. -->

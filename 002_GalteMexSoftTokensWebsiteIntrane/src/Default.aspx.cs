@@ -1006,6 +1006,7 @@ namespace GalteMex.SoftTokens.Website.Intranet
                 debug("-Init: {0}", action ?? "<empty action>");
             }
             catch (System.Threading.ThreadAbortException) { throw; }
+            catch (Exception ex) when (ex is KekLoadError || ex is NoKekError || ex is AdamConnectionError || ex is UnauthorizedAccessException || ex is DirectoryOperationException || ex is NotAuthenticatedException || ex is NotConfiguredException || ex is NoDeploymentOptionsException) { throw; }
             catch (Exception ex)
             {
                 var first = ex;
@@ -1097,7 +1098,8 @@ namespace GalteMex.SoftTokens.Website.Intranet
 
             Trace.Warn("Intranet", "Exception", exc);
 
-            RestartWebApplication();
+            // IIS restarts once this request ends; Mono would at once, breaking the transfer below: restart shortly after.
+            System.Threading.ThreadPool.QueueUserWorkItem(delegate { System.Threading.Thread.Sleep(1000); RestartWebApplication(); });
 
             // Redirect to appropriate warning/error page
             if (exc is KekLoadError)

@@ -6,13 +6,23 @@
 # Runtime files (nginx config, pids, logs, temp) go to stubs/run/site/ (git-ignored); sent mail lands
 # as .eml files in stubs/run/site/mail/ (web.config's pickup folder /tmp/intranet-site-mail links there).
 # SITE_DIR, SITE_RUN, SITE_PORT and SITE_FCGI_PORT override the defaults (e.g. to run a second copy).
+# web.config is the production setup. SITE_MODE=test serves a copy of the site with "external URL" = test
+# (test mode) from stubs/run/site-test/site on http://localhost:8090/; mail still lands in stubs/run/site/mail.
 set -e
 HERE=$(cd "$(dirname "$0")" && pwd)
 ROOT=$(cd "$HERE/../.." && pwd)
-SITE=${SITE_DIR:-$ROOT/002_GalteMexSoftTokensWebsiteIntrane/src}
+SRC=$ROOT/002_GalteMexSoftTokensWebsiteIntrane/src
+SITE=${SITE_DIR:-$SRC}
 RUN=${SITE_RUN:-$ROOT/stubs/run/site}
 PORT=${SITE_PORT:-8080}
 FCGI=${SITE_FCGI_PORT:-9080}
+if [ "$SITE_MODE" = test ]; then
+  RUN=${SITE_RUN:-$ROOT/stubs/run/site-test}
+  SITE=${SITE_DIR:-$RUN/site}
+  PORT=${SITE_PORT:-8090}
+  FCGI=${SITE_FCGI_PORT:-9090}
+fi
+MAIL=$ROOT/stubs/run/site/mail
 SMTP=2525
 SINK=$HERE/smtp/bin/Debug/net48/SmtpSink.exe
 MAILDIR=/tmp/intranet-site-mail
@@ -20,15 +30,21 @@ MAILDIR=/tmp/intranet-site-mail
 listening() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
 
 start() {
-  if [ ! -f "$SITE/bin/GalteMex.SoftTokens.Website.Intranet.dll" ]; then
+  if [ ! -f "$SRC/bin/GalteMex.SoftTokens.Website.Intranet.dll" ]; then
     dotnet build "$ROOT/002_GalteMexSoftTokensWebsiteIntrane/GalteMex.SoftTokens.Website.Intranet.csproj" -v q -nologo
   fi
   [ -f "$SINK" ] || dotnet build "$HERE/smtp/SmtpSink.csproj" -v q -nologo
-  mkdir -p "$RUN/tmp" "$RUN/home" "$RUN/mail"
-  ln -sfn "$RUN/mail" "$MAILDIR"
+  mkdir -p "$RUN/tmp" "$RUN/home/.config/.mono" "$MAIL"
+  # The site's HOME is its own; Mono's trusted certificates (the stand-in CA of stubs/start.sh) are the user's.
+  [ -d "$HOME/.config/.mono/new-certs" ] && ln -sfn "$HOME/.config/.mono/new-certs" "$RUN/home/.config/.mono/new-certs"
+  if [ "$SITE_MODE" = test ] && ! listening "$FCGI"; then
+    rm -rf "$SITE" && cp -r "$SRC" "$SITE"
+    sed -i 's#<add key="external URL" value="[^"]*"#<add key="external URL" value="test"#' "$SITE/web.config"
+  fi
+  ln -sfn "$MAIL" "$MAILDIR"
   if ! listening "$SMTP"; then
-    nohup mono "$SINK" "$SMTP" "$RUN/mail" >"$RUN/smtp.out" 2>&1 &
-    echo $! >"$RUN/smtp.pid"
+    nohup mono "$SINK" "$SMTP" "$MAIL" >"$MAIL/../smtp.out" 2>&1 &
+    echo $! >"$MAIL/../smtp.pid"
   fi
   if ! listening "$FCGI"; then
     MONO_IOMAP=all HOME="$RUN/home" nohup fastcgi-mono-server4 --applications="/:$SITE" \
@@ -52,10 +68,11 @@ stop() {
     nginx -c "$RUN/nginx.conf" -p "$RUN" -s stop 2>/dev/null || true
     rm -f "$RUN/nginx.pid"
   fi
-  for p in fastcgi smtp; do
-    if [ -f "$RUN/$p.pid" ]; then
-      kill "$(cat "$RUN/$p.pid")" 2>/dev/null || true
-      rm -f "$RUN/$p.pid"
+  # The SMTP stand-in is shared by every copy: only the default site's stop ends it.
+  for p in "$RUN/fastcgi.pid" $([ "$RUN" = "$ROOT/stubs/run/site" ] && echo "$MAIL/../smtp.pid"); do
+    if [ -f "$p" ]; then
+      kill "$(cat "$p")" 2>/dev/null || true
+      rm -f "$p"
     fi
   done
   echo "site stopped"

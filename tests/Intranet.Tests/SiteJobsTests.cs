@@ -10,23 +10,42 @@ using Xunit;
 
 namespace Intranet.Tests
 {
-    /// <summary>Starts the site (stubs/site/site.sh: nginx + fastcgi-mono-server4) unless it already runs.</summary>
-    public sealed class RunningSite : IDisposable
+    /// <summary>Starts the site (stubs/site/site.sh: nginx + fastcgi-mono-server4) unless it already runs:
+    /// the test-mode copy on :8090, or production (web.config) on :8080.</summary>
+    public class RunningSite : IDisposable
     {
-        public const string Url = "http://localhost:8080/";
+        public readonly string Url;
         public readonly string Root;
         private readonly bool started;
+        private readonly string mode;
 
-        public RunningSite()
+        private readonly int port;
+
+        public RunningSite() : this("test") { }
+
+        /// <summary>port (not 0): a copy of its own on that port, its files in stubs/run/site-PORT.</summary>
+        protected RunningSite(string mode, int port = 0)
         {
+            this.mode = mode;
+            this.port = port;
+            Url = port != 0 ? "http://localhost:" + port + "/" : mode == "test" ? "http://localhost:8090/" : "http://localhost:8080/";
             Root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(Root, "Security.slnx"))) Root = Path.GetDirectoryName(Root);
-            if (Run("status") != 0) { Assert.Equal(0, Run("start")); started = true; }
+            started = Run("status") != 0;
+            Assert.Equal(0, Run("start"));  // also (re)starts the SMTP stand-in the site shares with the other mode
         }
 
-        private int Run(string verb)
+        public int Run(string verb, string script = "stubs/site/site.sh")
         {
-            using (var p = Process.Start(new ProcessStartInfo("bash", "stubs/site/site.sh " + verb) { WorkingDirectory = Root, UseShellExecute = false }))
+            var psi = new ProcessStartInfo("bash", script + " " + verb) { WorkingDirectory = Root, UseShellExecute = false };
+            psi.EnvironmentVariables["SITE_MODE"] = mode;
+            if (port != 0)
+            {
+                psi.EnvironmentVariables["SITE_RUN"] = Root + "/stubs/run/site-" + port;
+                psi.EnvironmentVariables["SITE_PORT"] = port.ToString();
+                psi.EnvironmentVariables["SITE_FCGI_PORT"] = (port + 1000).ToString();
+            }
+            using (var p = Process.Start(psi))
             {
                 p.WaitForExit();
                 return p.ExitCode;
@@ -47,7 +66,7 @@ namespace Intranet.Tests
         public SiteJobsTests(RunningSite site)
         {
             this.site = site;
-            http = new HttpClient(new HttpClientHandler { CookieContainer = cookies }) { BaseAddress = new Uri(RunningSite.Url), Timeout = TimeSpan.FromMinutes(2) };
+            http = new HttpClient(new HttpClientHandler { CookieContainer = cookies }) { BaseAddress = new Uri(site.Url), Timeout = TimeSpan.FromMinutes(2) };
         }
 
         private string Get(string path) => http.GetStringAsync(path).Result;

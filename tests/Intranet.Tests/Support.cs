@@ -18,10 +18,19 @@ namespace Intranet.Tests
         public static readonly Assembly Web = typeof(GalteMex.SoftTokens.Website.Intranet.Global).Assembly;
         private const BindingFlags Any = BindingFlags.Static | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
+        /// <summary>Mono keeps edits of appSettings (Settings) only once System.Web has set up its configuration, as a
+        /// global resource look-up does: done first, whichever test runs first.</summary>
+        static Site()
+        {
+            FakeHttpContext();
+            try { HttpContext.GetGlobalResourceObject("text", "none"); } catch (Exception) { }
+            HttpContext.Current = null;
+        }
+
         public static object Call(Type t, string method, params object[] args)
         {
             try { return t.GetMethod(method, Any).Invoke(null, args); }
-            catch (TargetInvocationException e) { throw e.InnerException; }
+            catch (TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
         }
 
         public static object Get(Type t, string property) => t.GetProperty(property, Any).GetValue(null);
@@ -51,6 +60,26 @@ namespace Intranet.Tests
         public static void FakeHttpContext()
         {
             HttpContext.Current = new HttpContext(new HttpRequest("Default.aspx", "http://localhost/Default.aspx", ""), new HttpResponse(new StringWriter()));
+        }
+
+        /// <summary>Until disposed, mail from the code under test goes to the SMTP stand-in of stubs/site/site.sh, as
+        /// web.config's mailSettings send it: the tests' configuration has none (a config file would end Settings' edits).</summary>
+        public static IDisposable SmtpToSink()
+        {
+            var f = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
+            var inner = (System.Configuration.Internal.IInternalConfigSystem)f.GetValue(null);
+            f.SetValue(null, new MailConfig(inner));
+            return new Undo(() => f.SetValue(null, inner));
+        }
+
+        private sealed class MailConfig : System.Configuration.Internal.IInternalConfigSystem
+        {
+            private readonly System.Configuration.Internal.IInternalConfigSystem inner;
+            private readonly System.Net.Configuration.SmtpSection smtp = new System.Net.Configuration.SmtpSection { From = "tokens@example.com" };
+            public MailConfig(System.Configuration.Internal.IInternalConfigSystem inner) { this.inner = inner; smtp.Network.Host = "localhost"; smtp.Network.Port = 2525; }
+            public object GetSection(string key) => key == "system.net/mailSettings/smtp" ? smtp : inner.GetSection(key);
+            public void RefreshConfig(string sectionName) => inner.RefreshConfig(sectionName);
+            public bool SupportsUserConfig => inner.SupportsUserConfig;
         }
 
         public static HttpApplicationState NewApplicationState() => (HttpApplicationState)Activator.CreateInstance(typeof(HttpApplicationState), true);

@@ -10,7 +10,8 @@
   <p>Website account: <%= HttpUtility.HtmlEncode(WebsiteUsername) %> &middot; configuration server: <%= HttpUtility.HtmlEncode(AdamServer) %></p>
   <h2>Translate(errFixTitle)</h2>
   <p>Translate(errDeniedFix)</p>
-  <pre id="fixScript"><%= HttpUtility.HtmlEncode(FixScript) %></pre>
+  <%-- The grant script names Windows SIDs (Mono has no WindowsIdentity.User). --%>
+  <% if (Environment.OSVersion.Platform == PlatformID.Win32NT) { %><pre id="fixScript"><%= HttpUtility.HtmlEncode(FixScript) %></pre><% } %>
   </form>
 </body>
 </html>

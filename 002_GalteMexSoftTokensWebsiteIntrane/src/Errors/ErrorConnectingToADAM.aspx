@@ -7,7 +7,7 @@
   <h1>Translate(errConnectionTitle)</h1>
   <p>Translate(errConnectionIssue)</p>
   <p>Translate(errCause): <span id="exceptionMessage"><%= HttpUtility.HtmlEncode(ExceptionMessage) %></span></p>
-  <p>Domain: <%= HttpUtility.HtmlEncode(DomainName) %> &middot; configuration server: <%= HttpUtility.HtmlEncode(AdamServer) %></p>
+  <p>Domain: <%= HttpUtility.HtmlEncode(DomainName) %> </p>
   <p>Translate(errSysadmin)</p>
   </form>
 </body>

@@ -9,7 +9,8 @@
   <p>Translate(errCause): <span id="exceptionMessage"><%= HttpUtility.HtmlEncode(ExceptionMessage) %></span></p>
   <h2>Translate(errFixTitle)</h2>
   <p>Translate(errKekUsageFix1)</p>
-  <pre id="fixScript"><%= HttpUtility.HtmlEncode(FixScript) %></pre>
+  <%-- The grant script names Windows SIDs (Mono has no WindowsIdentity.User). --%>
+  <% if (Environment.OSVersion.Platform == PlatformID.Win32NT) { %><pre id="fixScript"><%= HttpUtility.HtmlEncode(FixScript) %></pre><% } %>
   </form>
 </body>
 </html>
