@@ -371,6 +371,7 @@ namespace GalteMex.SoftTokens.Website.Intranet
                             }
                             SendJsonResponse(new SendResponse { Result = false, Message = Translate("internalErrorL2") });
                         }
+                        catch (System.Threading.ThreadAbortException) { throw; }
                         catch (Exception)
                         {
                         }

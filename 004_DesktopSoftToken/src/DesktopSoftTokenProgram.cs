@@ -89,7 +89,7 @@ namespace DesktopSoftToken
         /// <summary>
         /// Holds the user-specific theme information
         /// </summary>
-        internal static string ThemeDataPath = Path.Combine(UserDataPath, "Theme");
+        internal static string ThemeDataPath = Path.Combine(UserDataPath, "Theme") + Path.DirectorySeparatorChar;
 
         static DesktopSoftTokenProgram()
         {
@@ -378,7 +378,7 @@ namespace DesktopSoftToken
                                     CurrentToken.Organisation = null;
                                     CurrentToken.TokenSerial = null;
                                 }
-                                Directory.Delete(GetThemeDirectory(responseObject.CustomerId), true);
+                                Directory.Delete(GetThemeDirectory(accountName), true);
                             }
                         } catch (Exception) { }
                     }

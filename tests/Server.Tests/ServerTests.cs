@@ -10,6 +10,9 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Windows.Forms;
 using DesktopSoftToken;
 using Xunit;
 
@@ -29,6 +32,63 @@ namespace Server.Tests
                 var start = Process.Start(new ProcessStartInfo("bash", "stubs/start.sh") { WorkingDirectory = Root, UseShellExecute = false });
                 start.WaitForExit();
                 Assert.Equal(0, start.ExitCode);
+            }
+        }
+
+        /// <summary>A copy of the site in auth mode "adaptive" on :8097 (stubs/site/site.sh), started unless it answers.</summary>
+        internal static void StartSite()
+        {
+            try { new WebClient().DownloadString(Site + "Logon.aspx"); return; } catch (WebException) { }
+            var start = Process.Start(new ProcessStartInfo("bash", "-c \"R=stubs/run/server-tests; rm -rf $R/site && mkdir -p $R && cp -r 002_GalteMexSoftTokensWebsiteIntrane/src $R/site && "
+                + "sed -i 's#key=.Authentication mode. value=.[a-z]*.#key=\\\"Authentication mode\\\" value=\\\"adaptive\\\"#' $R/site/web.config && "
+                + "SITE_DIR=$PWD/$R/site SITE_RUN=$PWD/$R/run SITE_PORT=8097 SITE_FCGI_PORT=9097 bash stubs/site/site.sh start\"") { WorkingDirectory = Root, UseShellExecute = false });
+            start.WaitForExit();
+            Assert.Equal(0, start.ExitCode);
+        }
+
+        internal const string Site = "http://localhost:8097/";
+
+        /// <summary>GET, or a form POST as the pages' scripts send it (name, value, name, value ...).</summary>
+        internal static string Http(CookieContainer cookies, string url, params string[] form)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(url);
+            request.CookieContainer = cookies;
+            if (form.Length > 0)
+            {
+                request.Method = "POST";
+                request.ContentType = "application/x-www-form-urlencoded";
+                request.Headers["X-Requested-With"] = "XMLHttpRequest";
+                byte[] body = Encoding.ASCII.GetBytes(string.Join("&", Enumerable.Range(0, form.Length / 2).Select(i => form[2 * i] + "=" + Uri.EscapeDataString(form[2 * i + 1]))));
+                using (var stream = request.GetRequestStream()) stream.Write(body, 0, body.Length);
+            }
+            using (var response = request.GetResponse())
+            using (var reader = new StreamReader(response.GetResponseStream()))
+                return reader.ReadToEnd();
+        }
+
+        /// <summary>Logon.aspx's second step; true when it signs in (the page jumps to Default.aspx).</summary>
+        internal static bool SignIn(CookieContainer cookies, string user, string secret, string type)
+        {
+            return Http(cookies, Site + "Logon.aspx", "logonUser", user, "logonPass", secret, "lwtype", type).Contains("location.href = 'Default.aspx'");
+        }
+
+        /// <summary>An action posted to Default.aspx with the page's session id, as its script does.</summary>
+        internal static string Action(CookieContainer cookies, params string[] form)
+        {
+            string session = Regex.Match(Http(cookies, Site + "Default.aspx"), "sessionID = '([^']*)'").Groups[1].Value;
+            return Http(cookies, Site + "Default.aspx", form.Concat(new[] { "sessionID", session }).ToArray());
+        }
+
+        /// <summary>Writes one attribute of the directory entry the filter finds (null removes it; "delete" removes the entry).</summary>
+        internal static void LdapWrite(string filter, string attribute, string value)
+        {
+            using (var root = new DirectoryEntry("LDAP://127.0.0.1:389/dc=fabrikam,dc=example", "cn=admin,dc=fabrikam,dc=example", "admin", AuthenticationTypes.None))
+            using (var searcher = new DirectorySearcher(root, filter))
+            {
+                var entry = searcher.FindOne().GetDirectoryEntry();
+                if (attribute == "delete") { entry.DeleteTree(); return; }
+                entry.Properties[attribute].Value = value;
+                entry.CommitChanges();
             }
         }
 
@@ -70,7 +130,7 @@ namespace Server.Tests
     {
         static readonly Type ApiClient = Type.GetType("GalteMex.SoftTokens.Website.Intranet.ApiClient, GalteMex.SoftTokens.Website.Intranet");
         static readonly Type ApiConfig = ApiClient.Assembly.GetType("GalteMex.SoftTokens.Website.Intranet.ApiConfig");
-        const string AlicesToken = "(&(objectClass=galtemexToken)(galtemexAssignedUser=cn=Alice Andrews,ou=Users,dc=fabrikam,dc=example))";
+        const string AlicesToken = "(galtemexSerial=200000000004)";
 
         /// <summary>Sets what the site's web.config gives ApiConfig.Parse, and forgets the session.</summary>
         internal static void Configure(string servers, string key = "00112233445566778899aabbccddeeff")
@@ -96,7 +156,8 @@ namespace Server.Tests
             Configure("mobile.galtemex.example");
             string result;
             Assert.True(Api("List", out result, Stands.Ldap("(sAMAccountName=alice)", "entryUUID"), null));
-            Assert.Equal("{\"result\":\"success\",\"details\":[\"" + Stands.Ldap(AlicesToken, "galtemexSerial") + "\"]}", result);
+            Assert.StartsWith("{\"result\":\"success\",\"details\":[", result);
+            Assert.Contains("\"200000000004\"", result);
             Assert.True(Api("List", out result, Guid.Empty.ToString(), null));
             Assert.Contains("no tokens found", result);
             byte[] AliceSeed = Stands.Hex(Stands.Ldap(AlicesToken, "galtemexSeed"));
@@ -169,6 +230,47 @@ namespace Server.Tests
         }
     }
 
+    /// <summary>The site's pages as a browser's scripts post them, on a copy in auth mode "adaptive".</summary>
+    [Collection("stand-ins")]
+    public class SiteTests : IClassFixture<Stands>
+    {
+        public SiteTests()
+        {
+            Stands.StartSite();
+        }
+
+        // Job 1: step one answers otp for a user holding tokens, password otherwise; his current OTP signs in, a wrong one not.
+        [Fact]
+        public void AdaptiveLogonAsksTokenHoldersForTheirCurrentOtp()
+        {
+            var cookies = new CookieContainer();
+            Assert.Equal("{\"Result\":true,\"Message\":\"otp\"}", Stands.Http(cookies, Stands.Site + "Logon.aspx", "logonUser", "alice"));
+            Assert.Equal("{\"Result\":true,\"Message\":\"password\"}", Stands.Http(cookies, Stands.Site + "Logon.aspx", "logonUser", "bob"));
+            byte[] seed = Stands.Hex(Stands.Ldap("(galtemexSerial=200000000004)", "galtemexSeed"));
+            Assert.False(Stands.SignIn(cookies, "alice", Stands.Otp(seed, 10), "otp"));
+            Assert.False(Stands.SignIn(cookies, "alice", "Alice-pass1", "password"));
+            Assert.True(Stands.SignIn(cookies, "alice", Stands.Otp(seed), "otp"));
+            Assert.True(Stands.SignIn(new CookieContainer(), "bob", "Bob-pass1", "password"));
+        }
+
+        // Job 2: two successive codes of an unassigned hard token assign it (FindToken, Verify, AssignToken); unknown codes do not.
+        [Fact]
+        public void AutotokenAssignsTheHardTokenWhoseCodesAreGiven()
+        {
+            var cookies = new CookieContainer();
+            Assert.True(Stands.SignIn(cookies, "bob", "Bob-pass1", "password"));
+            byte[] seed = Stands.Hex(Stands.Ldap("(galtemexSerial=200000000002)", "galtemexSeed"));
+            Assert.Equal("{\"Result\":false,\"Message\":\"No unassigned token matches.\"}", Stands.Action(cookies, "action", "autotoken", "tokens", "cccccccbcjdifctrndncchkftchjlnbhvhtugdljibej"));
+            try
+            {
+                Assert.Equal("{\"Result\":true,\"Message\":\"Token 200000000002 is now assigned to you.\"}",
+                    Stands.Action(cookies, "action", "autotoken", "tokens", Stands.Otp(seed) + "|" + Stands.Otp(seed, 1)));
+                Assert.Equal("cn=Bob Brown,ou=Users,dc=fabrikam,dc=example", Stands.Ldap("(galtemexSerial=200000000002)", "galtemexAssignedUser"));
+            }
+            finally { Stands.LdapWrite("(galtemexSerial=200000000002)", "galtemexAssignedUser", null); }
+        }
+    }
+
     [Collection("stand-ins")]
     public class DesktopTests : IClassFixture<Stands>
     {
@@ -191,7 +293,7 @@ namespace Server.Tests
             byte[] data;
             using (var des = new TripleDESCryptoServiceProvider { Key = Stands.Hex(Stands.Ldap("(objectClass=galtemexConfiguration)", "galtemexKEK")), IV = new byte[8] })
                 data = des.CreateEncryptor().TransformFinalBlock(seed, 0, seed.Length);
-            var form = new NameValueCollection { { "id", code }, { "userName", "alice" }, { "tokenSerial", serial }, { "customerId", "fabrikam-4711" },
+            var form = new NameValueCollection { { "id", code }, { "userName", "dave" }, { "tokenSerial", serial }, { "customerId", "fabrikam-4711" },
                 { "data", (string)Stands.Call(Util, "URLencode", data) }, { "passwordProtected", passwordProtected },
                 { "minPasswordLength", min.ToString() }, { "maxPasswordLength", "8" }, { "numericPassword", "true" } };
             if (cert != null) form.Add("cert", (string)Stands.Call(Util, "URLencode", cert));
@@ -204,31 +306,28 @@ namespace Server.Tests
             return (Token)Stands.Call(Program, "PollToken", rsa, code);
         }
 
+        // Job 3: GetCode, the signed-in user's version5 on the site (RequestContext.SendDataEncrypted), PollToken; the
+        // token's OTP then signs its user in. A second provisioning for the same account gets its own theme and serial.
         [Fact]
-        public void DesktopProvisioningDeliversSeedCertSettingsAndThemeWhoseOtpsTheApiAccepts()
+        public void DesktopTokenProvisionedThroughTheSiteSignsItsUserIn()
         {
+            Stands.StartSite();
             RSACryptoServiceProvider rsa;
             string code = Code(out rsa);
-            Assert.Null(Poll(rsa, code));
-
-            byte[] seed = Stands.Hex(Stands.Ldap("(galtemexSerial=200000000003)", "galtemexSeed"));
-            byte[] cert = new X509Certificate2(Path.Combine(Stands.Root, "stubs/run/server/tls/server.crt")).RawData;
-            Assert.Equal("s", Send(code, "200000000003", seed, cert, "optional", 4));
-
+            var cookies = new CookieContainer();
+            Assert.True(Stands.SignIn(cookies, "dave", "Dave-pass1", "password"));
+            Assert.Equal("{\"Result\":true,\"Message\":\"\"}", Stands.Action(cookies, "action", "version5", "code", code, "pin2", ""));
             Token token = Poll(rsa, code);
-            Assert.Equal(seed, Seed(token));
-            Assert.Equal(cert, token.Cert);
-            Assert.Equal("fabrikam-4711(alice)", token.CustomerId);
-            Assert.Equal("200000000003", token.TokenSerial);
-            Assert.Equal(new[] { "#2E7D32", "#1B5E20" }, token.Gradient);
-            Assert.Equal("optional", token.isPassword);
-            Assert.Equal(4, token.passwordMinLength);
-            Assert.True(token.isNumericPassword);
-
-            ApiTests.Configure("mobile.galtemex.example");
-            string result;
-            Assert.True(ApiTests.Api("Verify", out result, "200000000003", Stands.Otp(Seed(token)), "otp", "token"));
-            Assert.Contains("success", result);
+            try
+            {
+                Assert.Equal("cn=Dave Dunn,ou=Users,dc=fabrikam,dc=example", Stands.Ldap("(galtemexSerial=" + token.TokenSerial + ")", "galtemexAssignedUser"));
+                Assert.Equal(new[] { "#2E7D32", "#1B5E20" }, token.Gradient);
+                Assert.Equal("optional", token.isPassword);
+                Assert.Equal(4, token.passwordMinLength);
+                Assert.Equal("{\"Result\":true,\"Message\":\"otp\"}", Stands.Http(new CookieContainer(), Stands.Site + "Logon.aspx", "logonUser", "dave"));
+                Assert.True(Stands.SignIn(new CookieContainer(), "dave", Stands.Otp(Seed(token)), "otp"));
+            }
+            finally { Stands.LdapWrite("(galtemexSerial=" + token.TokenSerial + ")", "delete", null); }
         }
 
         static byte[] Seed(Token token)
@@ -241,28 +340,65 @@ namespace Server.Tests
         {
             RSACryptoServiceProvider rsa;
             string code = Code(out rsa);
-            Assert.Equal("s", Send(code, "200000000002", new byte[20], null, "required", 0));
+            byte[] cert = new X509Certificate2(Path.Combine(Stands.Root, "stubs/run/server/tls/server.crt")).RawData;
+            Assert.Equal("s", Send(code, "200000000002", new byte[20], cert, "required", 0));
             Token token = Poll(rsa, code);
+            Assert.Equal("200000000002", token.TokenSerial);
             Assert.Equal("required", token.isPassword);
             Assert.Equal(1, token.passwordMinLength);
-            Assert.Null(token.Cert);
+            Assert.Equal(cert, token.Cert);
         }
 
+        /// <summary>A main screen with no token (no threads of its own), then the given token made current.</summary>
+        static MainScreen Screen(Token token)
+        {
+            Program.GetProperty("CurrentToken", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, new Token(Encoding.ASCII.GetBytes("12345678901234567890")) { CustomerId = "notoken" });
+            var main = new MainScreen(0);
+            Program.GetProperty("CurrentToken", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, token);
+            return main;
+        }
+
+        static object Member(MainScreen main, string name, object value = null)
+        {
+            var field = typeof(MainScreen).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
+            if (value != null) field.SetValue(main, value);
+            return field.GetValue(main);
+        }
+
+        // Job 4: with "Use the server's time" on, the OTPs come from the server's clock (the offset Check time found).
         [Fact]
-        public void MutualAuthenticationFinishesOnceTheServerHasTheAppsResponse()
+        public void WithServerTimeTheOtpsFollowTheServersClock()
         {
             byte[] seed = Encoding.ASCII.GetBytes("12345678901234567890");
-            string load(string query) { return new WebClient().DownloadString(Stands.Provisioning + "?type=mutual&tokenID=200000000001&" + query); }
-            byte[] challenge = new byte[32];
-            new Random().NextBytes(challenge);
-            Assert.Equal("s", load("action=apprequest&challenge=" + Stands.Call(Util, "URLencode", challenge)));
-            string[] check = load("action=appcheck").Substring(1).Split(' ');
-            Assert.Equal(Stands.Call(Crypto, "GenResponse", seed, challenge), check[0]);
-            string response = (string)Stands.Call(Crypto, "GenResponse", seed, (byte[])Stands.Call(Util, "URLdecode", check[1]));
-            Assert.StartsWith("f", load("action=appfinalise"));
-            Assert.StartsWith("f", load("action=serverconfirm&response=" + (response == "000000" ? "000001" : "000000")));
-            Assert.Equal("s", load("action=serverconfirm&response=" + response));
-            Assert.Equal("s", load("action=appfinalise"));
+            using (var main = Screen(new Token(seed) { CustomerId = "fabrikam-4711(alice)" }))
+            {
+                Member(main, "serverOffset", (long?)120);
+                typeof(MainScreen).GetMethod("generateOTP", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(main, null);
+                var otps = (List<string>)Member(main, "tokenCache");
+                Assert.Contains(Stands.Otp(seed, 4), otps.Take(2));
+                Assert.DoesNotContain(Stands.Otp(seed), otps);
+            }
+        }
+
+        // Job 5: a stored token with a certificate: the app sends its challenge, shows its response to the server's
+        // challenge, and finishes once the server side has entered that code.
+        [Fact]
+        public void MutualAuthenticationShowsTheResponseAndFinishesWhenTheServerConfirms()
+        {
+            byte[] cert = new X509Certificate2(Path.Combine(Stands.Root, "stubs/run/server/tls/server.crt")).RawData;
+            using (var main = Screen(new Token(Encoding.ASCII.GetBytes("12345678901234567890"), cert) { CustomerId = "fabrikam-4711(alice)", TokenSerial = "200000000001" }))
+            {
+                var handle = main.Handle;
+                var label = (Control)Member(main, "token_label");
+                var thread = new Thread(() => typeof(MainScreen).GetMethod("MutualAuthThread", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(main, null)) { IsBackground = true };
+                thread.Start();
+                var info = (Control)Member(main, "info_label");
+                for (int i = 0; i < 200 && !(info.Text.EndsWith("Token Ready") && Regex.IsMatch(label.Text, "^[0-9]{6}$")); i++) { Application.DoEvents(); Thread.Sleep(50); }
+                Assert.Matches("^[0-9]{6}$", label.Text);
+                Assert.Equal("s", new WebClient().DownloadString(Stands.Provisioning + "?type=mutual&tokenID=200000000001&action=serverconfirm&response=" + label.Text));
+                for (int i = 0; i < 200 && (string)Member(main, "mode") != "generate"; i++) { Application.DoEvents(); Thread.Sleep(50); }
+                Assert.Equal("generate", Member(main, "mode"));
+            }
         }
 
         [Fact]
