@@ -45,10 +45,13 @@ start() {
   if ! listening "$SMTP"; then
     nohup mono "$SINK" "$SMTP" "$MAIL" >"$MAIL/../smtp.out" 2>&1 &
     echo $! >"$MAIL/../smtp.pid"
+    for i in $(seq 100); do listening "$SMTP" && break; sleep 0.1; done
   fi
   if ! listening "$FCGI"; then
-    MONO_IOMAP=all HOME="$RUN/home" nohup fastcgi-mono-server4 --applications="/:$SITE" \
-      --socket="tcp:127.0.0.1:$FCGI" --logfile="$RUN/fastcgi.log" --loglevels=Standard \
+    # As IIS does with its worker process, a server that ended (Mono may crash while the site unloads
+    # itself after an error page) is started again.
+    MONO_IOMAP=all HOME="$RUN/home" nohup bash -c "while :; do fastcgi-mono-server4 --applications='/:$SITE' \
+      --socket='tcp:127.0.0.1:$FCGI' --logfile='$RUN/fastcgi.log' --loglevels=Standard; sleep 1; done" \
       >"$RUN/fastcgi.out" 2>&1 &
     echo $! >"$RUN/fastcgi.pid"
     for i in $(seq 100); do listening "$FCGI" && break; sleep 0.2; done
@@ -71,7 +74,8 @@ stop() {
   # The SMTP stand-in is shared by every copy: only the default site's stop ends it.
   for p in "$RUN/fastcgi.pid" $([ "$RUN" = "$ROOT/stubs/run/site" ] && echo "$MAIL/../smtp.pid"); do
     if [ -f "$p" ]; then
-      kill "$(cat "$p")" 2>/dev/null || true
+      kids=$(pgrep -P "$(cat "$p")")
+      kill "$(cat "$p")" $kids 2>/dev/null || true
       rm -f "$p"
     fi
   done

@@ -80,14 +80,25 @@ namespace Intranet.Tests
             http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = false }) { BaseAddress = new Uri(site.Url), Timeout = TimeSpan.FromMinutes(2) };
         }
 
-        public HttpResponseMessage Get(string path) => http.GetAsync(path).Result;
+        /// <summary>While the host starts its server again (nginx answers 502), the request is sent again.</summary>
+        private HttpResponseMessage Send(Func<HttpRequestMessage> request)
+        {
+            for (int i = 0; ; i++)
+            {
+                var r = http.SendAsync(request()).Result;
+                if (r.StatusCode != HttpStatusCode.BadGateway || i == 30) return r;
+                Thread.Sleep(1000);
+            }
+        }
+
+        public HttpResponseMessage Get(string path) => Send(() => new HttpRequestMessage(HttpMethod.Get, path));
 
         public string Page(string path = "Default.aspx") => Get(path).Content.ReadAsStringAsync().Result;
 
         private static FormUrlEncodedContent Form(params string[] f) =>
             new FormUrlEncodedContent(Enumerable.Range(0, f.Length / 2).Select(i => new KeyValuePair<string, string>(f[2 * i], f[2 * i + 1])));
 
-        public string Post(string path, params string[] fields) => http.PostAsync(path, Form(fields)).Result.Content.ReadAsStringAsync().Result;
+        public string Post(string path, params string[] fields) => Send(() => new HttpRequestMessage(HttpMethod.Post, path) { Content = Form(fields) }).Content.ReadAsStringAsync().Result;
 
         /// <summary>Logs on with a password as Logon.aspx's client does; the error shown, "" when it sends the user on.</summary>
         public string Logon(string user, string password)
@@ -101,9 +112,12 @@ namespace Intranet.Tests
         public string Act(string action, params string[] fields)
         {
             string sid = Regex.Match(Page(), "var sessionID = '([^']*)'").Groups[1].Value;
-            var req = new HttpRequestMessage(HttpMethod.Post, "Default.aspx") { Content = Form(new[] { "action", action, "sessionID", sid }.Concat(fields).ToArray()) };
-            req.Headers.Add("X-Requested-With", "XMLHttpRequest");
-            return http.SendAsync(req).Result.Content.ReadAsStringAsync().Result;
+            return Send(() =>
+            {
+                var req = new HttpRequestMessage(HttpMethod.Post, "Default.aspx") { Content = Form(new[] { "action", action, "sessionID", sid }.Concat(fields).ToArray()) };
+                req.Headers.Add("X-Requested-With", "XMLHttpRequest");
+                return req;
+            }).Content.ReadAsStringAsync().Result;
         }
 
         /// <summary>Default's error handling restarts the site a second after an error page: wait, sending nothing while

@@ -29,7 +29,7 @@ namespace Intranet.Tests
             this.mode = mode;
             this.port = port;
             Url = port != 0 ? "http://localhost:" + port + "/" : mode == "test" ? "http://localhost:8090/" : "http://localhost:8080/";
-            Root = AppDomain.CurrentDomain.BaseDirectory;
+            Root = Path.GetDirectoryName(typeof(RunningSite).Assembly.Location);
             while (!File.Exists(Path.Combine(Root, "Security.slnx"))) Root = Path.GetDirectoryName(Root);
             started = Run("status") != 0;
             Assert.Equal(0, Run("start"));  // also (re)starts the SMTP stand-in the site shares with the other mode

@@ -94,7 +94,7 @@ namespace Server.Tests
 
         static string FindRoot()
         {
-            var dir = AppDomain.CurrentDomain.BaseDirectory;
+            var dir = Path.GetDirectoryName(typeof(Stands).Assembly.Location);
             while (!File.Exists(Path.Combine(dir, "Security.slnx"))) dir = Path.GetDirectoryName(dir);
             return dir;
         }

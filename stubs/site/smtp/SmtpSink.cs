@@ -30,6 +30,12 @@ namespace SmtpSink
 
         private static void Serve(TcpClient client, string folder)
         {
+            // A client that goes away (such as a probe of the port) ends only its own conversation.
+            try { Converse(client, folder); } catch (IOException) { }
+        }
+
+        private static void Converse(TcpClient client, string folder)
+        {
             using (client)
             using (var stream = client.GetStream())
             using (var reader = new StreamReader(stream, Encoding.ASCII))
