@@ -37,7 +37,7 @@ start() {
   mkdir -p "$RUN/tmp" "$RUN/home/.config/.mono" "$MAIL"
   # The site's HOME is its own; Mono's trusted certificates (the stand-in CA of stubs/start.sh) are the user's.
   [ -d "$HOME/.config/.mono/new-certs" ] && ln -sfn "$HOME/.config/.mono/new-certs" "$RUN/home/.config/.mono/new-certs"
-  if [ "$SITE_MODE" = test ] && ! listening "$FCGI"; then
+  if [ "$SITE_MODE" = test ] && ! kill -0 "$(cat "$RUN/fastcgi.pid" 2>/dev/null)" 2>/dev/null; then
     rm -rf "$SITE" && cp -r "$SRC" "$SITE"
     sed -i 's#<add key="external URL" value="[^"]*"#<add key="external URL" value="test"#' "$SITE/web.config"
   fi
@@ -47,15 +47,15 @@ start() {
     echo $! >"$MAIL/../smtp.pid"
     for i in $(seq 100); do listening "$SMTP" && break; sleep 0.1; done
   fi
-  if ! listening "$FCGI"; then
+  if ! kill -0 "$(cat "$RUN/fastcgi.pid" 2>/dev/null)" 2>/dev/null; then
     # As IIS does with its worker process, a server that ended (Mono may crash while the site unloads
     # itself after an error page) is started again.
     MONO_IOMAP=all HOME="$RUN/home" nohup bash -c "while :; do fastcgi-mono-server4 --applications='/:$SITE' \
       --socket='tcp:127.0.0.1:$FCGI' --logfile='$RUN/fastcgi.log' --loglevels=Standard; sleep 1; done" \
       >"$RUN/fastcgi.out" 2>&1 &
     echo $! >"$RUN/fastcgi.pid"
-    for i in $(seq 100); do listening "$FCGI" && break; sleep 0.2; done
   fi
+  for i in $(seq 100); do listening "$FCGI" && break; sleep 0.2; done
   sed -e "s#@RUN@#$RUN#g" -e "s#@SITE@#$SITE#g" -e "s#@PORT@#$PORT#g" -e "s#@FCGI@#$FCGI#g" \
     "$HERE/nginx.conf.template" >"$RUN/nginx.conf"
   if ! listening "$PORT"; then

@@ -39,7 +39,7 @@ namespace Server.Tests
         internal static void StartSite()
         {
             try { new WebClient().DownloadString(Site + "Logon.aspx"); return; } catch (WebException) { }
-            var start = Process.Start(new ProcessStartInfo("bash", "-c \"R=stubs/run/server-tests; rm -rf $R/site && mkdir -p $R && cp -r 002_GalteMexSoftTokensWebsiteIntrane/src $R/site && "
+            var start = Process.Start(new ProcessStartInfo("bash", "-c \"R=stubs/run/server-tests; SITE_DIR=$PWD/$R/site SITE_RUN=$PWD/$R/run bash stubs/site/site.sh stop; rm -rf $R/site && mkdir -p $R && cp -r 002_GalteMexSoftTokensWebsiteIntrane/src $R/site && "
                 + "sed -i 's#key=.Authentication mode. value=.[a-z]*.#key=\\\"Authentication mode\\\" value=\\\"adaptive\\\"#' $R/site/web.config && "
                 + "SITE_DIR=$PWD/$R/site SITE_RUN=$PWD/$R/run SITE_PORT=8097 SITE_FCGI_PORT=9097 bash stubs/site/site.sh start\"") { WorkingDirectory = Root, UseShellExecute = false });
             start.WaitForExit();
