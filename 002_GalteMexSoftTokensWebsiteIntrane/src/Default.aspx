@@ -54,20 +54,20 @@
   <div id="reply"></div>
   <img id="qrcode" alt="QR code" style="display:none" />
 
-  <fieldset><legend>Translate(displayLinkInQRCode)</legend>
+  <fieldset data-flags="SoftAssignAvailable DisplayLinkAsQRCodeEnabled"><legend>Translate(displayLinkInQRCode)</legend>
     <form data-action="display-qrcode"><label>Device <select name="deviceType"><option value="iphone">iPhone</option><option value="android">Android</option><option value="blackberry">BlackBerry</option><option value="windowsMobile">Windows</option><option value="java">Java</option><option value="other">Other</option></select></label><label>Translate(pin) <input name="PIN" type="password" /></label><button>Translate(submit)</button></form></fieldset>
-  <fieldset><legend>Translate(sendLinkViaSms)</legend>
+  <fieldset data-flags="SoftAssignAvailable SmsConfigurableForUser"><legend>Translate(sendLinkViaSms)</legend>
     <form data-action="sms"><label>Translate(cellPhoneNumber) <input name="mobile" value="<%= HttpUtility.HtmlAttributeEncode(RequestContext == null ? "" : RequestContext.UserMobileNumber) %>" /></label><label>Device <select name="deviceType"><option value="iphone">iPhone</option><option value="android">Android</option><option value="blackberry">BlackBerry</option><option value="windowsMobile">Windows</option><option value="java">Java</option><option value="other">Other</option></select></label><label>Translate(pin) <input name="PIN" type="password" /></label><button>Translate(submit)</button></form></fieldset>
-  <fieldset><legend>Translate(sendLinkViaEmail)</legend>
+  <fieldset data-flags="SoftAssignAvailable EmailConfigurableForUser"><legend>Translate(sendLinkViaEmail)</legend>
     <form data-action="email"><label>Translate(emailAddress) <input name="email" value="<%= HttpUtility.HtmlAttributeEncode(RequestContext == null ? "" : RequestContext.UserEmailAddress) %>" /></label><label>Device <select name="deviceType"><option value="iphone">iPhone</option><option value="android">Android</option><option value="blackberry">BlackBerry</option><option value="windowsMobile">Windows</option><option value="java">Java</option><option value="other">Other</option></select></label><label>Translate(pin) <input name="PIN" type="password" /></label><button>Translate(submit)</button></form></fieldset>
-  <fieldset><legend>Translate(hardTokenAutoassign)</legend>
+  <fieldset data-flags="HardAssignAvailable"><legend>Translate(hardTokenAutoassign)</legend>
     <form data-action="autotoken"><label>Translate(tokenValue) <input name="tokens" /></label><label>Translate(pin) <input name="htpin" type="password" /></label><button>Translate(submit)</button></form></fieldset>
-  <fieldset><legend>Translate(buttonProvisionDesktop)</legend>
+  <fieldset data-flags="Usingv5"><legend>Translate(buttonProvisionDesktop)</legend>
     <form data-action="version5"><label>Translate(enterLoadingCode) <input name="code" /></label><label>Translate(pin) <input name="pin2" type="password" /></label><button>Translate(submit)</button></form></fieldset>
   <fieldset><legend>Translate(verification)</legend>
     <form data-action="feedback-yes"><button>Translate(succeeded)</button></form>
     <form data-action="feedback-no"><input type="hidden" name="installFlag" value="0" /><label>Feedback <input name="textFeedback" /></label><label>Device <input name="textFeedback2" /></label><button>Translate(failed)</button></form></fieldset>
-  <fieldset><legend>Translate(titleTokenManagement)</legend>
+  <fieldset data-flags="EnableManagement"><legend>Translate(titleTokenManagement)</legend>
     <form data-action="manage-get"><button>List tokens</button></form>
     <form data-action="manage-unassign-"><label>Translate(tokenSerial) <input name="serial" /></label><button>Unassign</button></form>
     <form data-action="manage-enable-"><label>Translate(tokenSerial) <input name="serial" /></label><button>Enable</button></form>
@@ -76,7 +76,7 @@
     <form data-action="manage-changeid"><button>Change id</button></form></fieldset>
   <fieldset><legend>Translate(tokenManagementLogon)</legend>
     <form data-action="login"><label>Translate(userName) <input name="username" /></label><label>Translate(password) <input name="password" type="password" /></label><label>Translate(otp) <input name="otp" /></label><button>Translate(submit)</button></form></fieldset>
-  <fieldset><legend>Translate(requestHardTokenForm)</legend>
+  <fieldset data-flags="EnableReqHardToken"><legend>Translate(requestHardTokenForm)</legend>
     <form data-action="mail"><label>Translate(requestHardFormName) <input name="shipName" /></label><label>Translate(requestHardFormAddress) <input name="shipAddr" /></label><label>Translate(requestHardFormPhone) <input name="shipPhone" /></label><label>Employee <input name="shipEmployee" /></label><label>Translate(requestHardFormEmail) <input name="emailAddr" /></label><button>Translate(submit)</button></form></fieldset>
   <% if (logoutAvailable) { %>
   <form method="post"><input type="hidden" name="action" value="logout" /><button>Translate(logOut)</button></form>
@@ -88,6 +88,10 @@
     var flags = [];
     document.querySelectorAll('#formInstall input[type=hidden][id^=textFlag]').forEach(function (f) { flags.push(f.id.substring(8) + '=' + f.value); });
     document.getElementById('flags').textContent = flags.join(' ');
+    // What the flags do not offer is not shown.
+    document.querySelectorAll('fieldset[data-flags]').forEach(function (f) {
+      f.getAttribute('data-flags').split(' ').forEach(function (n) { if (document.getElementById('textFlag' + n).value === '0') f.style.display = 'none'; });
+    });
     document.querySelectorAll('form[data-action]').forEach(function (form) {
       form.addEventListener('submit', function (ev) {
         ev.preventDefault();
