@@ -33,12 +33,28 @@ namespace Launcher.Tests
             var log = new StringWriter();
             var listener = new TextWriterTraceListener(log);
             Trace.Listeners.Add(listener);
+            bool done = false;
+            // Should an update server answer here, its offer is declined.
+            new System.Threading.Thread(() =>
+            {
+                while (!done)
+                {
+                    try
+                    {
+                        foreach (System.Windows.Forms.Form f in System.Windows.Forms.Application.OpenForms)
+                            f.BeginInvoke((Action)(() => f.DialogResult = System.Windows.Forms.DialogResult.No));
+                    }
+                    catch (InvalidOperationException) { }
+                    System.Threading.Thread.Sleep(100);
+                }
+            }) { IsBackground = true }.Start();
             try
             {
                 Call("CheckForUpdates", PlatformID.Unix, setting);
             }
             finally
             {
+                done = true;
                 Trace.Listeners.Remove(listener);
             }
             listener.Flush();

@@ -414,3 +414,82 @@ namespace Server.Tests
         }
     }
 }
+
+namespace Server.Tests
+{
+    // Job 6: the launcher against the update folder, with the application installed in /usr/local/bin/GalteMex.
+    [Collection("stand-ins")]
+    public class LauncherTests : IClassFixture<Stands>
+    {
+        const string AppDir = "/usr/local/bin/GalteMex";
+        static readonly string Updates = Path.Combine(Stands.Root, "stubs/run/server/updates");
+
+        /// <summary>LauncherProgram.CheckForUpdates with the given newest version; the prompt, if any, is answered Yes.</summary>
+        static string CheckForUpdates(string newestVersion, out bool prompted)
+        {
+            File.WriteAllText(Path.Combine(Updates, "newestVersion.txt"), newestVersion + "\n");
+            var log = new StringWriter();
+            var listener = new TextWriterTraceListener(log);
+            bool asked = false;
+            var answer = new Thread(() =>
+            {
+                for (int i = 0; i < 300 && !asked; i++, Thread.Sleep(100))
+                    try
+                    {
+                        foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                        {
+                            asked = true;
+                            f.BeginInvoke((Action)(() => f.DialogResult = DialogResult.Yes));
+                        }
+                    }
+                    catch (InvalidOperationException) { }
+            }) { IsBackground = true };
+            Trace.Listeners.Add(listener);
+            try
+            {
+                answer.Start();
+                var launcher = Assembly.Load("DesktopSoftTokenLauncher").GetType("DesktopSoftTokenLauncher.LauncherProgram");
+                launcher.GetMethod("CheckForUpdates", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { PlatformID.Unix, (bool?)true });
+            }
+            finally
+            {
+                Trace.Listeners.Remove(listener);
+                asked = true;
+            }
+            listener.Flush();
+            prompted = log.ToString().Contains("Launcher: Updating");
+            return log.ToString();
+        }
+
+        [Fact]
+        public void NewerVersionIsOfferedAndTheUpdaterInstallsIt()
+        {
+            string backup = AppDir + ".tests-backup";
+            if (Directory.Exists(AppDir)) Directory.Move(AppDir, backup);
+            try
+            {
+                Directory.CreateDirectory(AppDir);
+                string app = Path.Combine(AppDir, "WindowsSoftToken.exe");
+                File.Copy(typeof(Token).Assembly.Location, app);
+                File.Copy(Assembly.Load("DesktopSoftTokenUpdater").Location, Path.Combine(AppDir, "DesktopSoftTokenUpdater.exe"));
+                string version = FileVersionInfo.GetVersionInfo(app).FileVersion;
+
+                bool prompted;
+                Assert.Contains("No new version available", CheckForUpdates(version, out prompted));
+                Assert.False(prompted);
+
+                File.SetLastWriteTimeUtc(app, new DateTime(2000, 1, 1));
+                Assert.Contains("Key match", CheckForUpdates("9.9.9.9", out prompted));
+                Assert.True(prompted);
+                Assert.True(File.GetLastWriteTimeUtc(app) > new DateTime(2001, 1, 1));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(Updates, "WindowsSoftToken.exe")), File.ReadAllBytes(app));
+            }
+            finally
+            {
+                Directory.Delete(AppDir, true);
+                if (Directory.Exists(backup)) Directory.Move(backup, AppDir);
+                File.WriteAllText(Path.Combine(Updates, "newestVersion.txt"), FileVersionInfo.GetVersionInfo(Path.Combine(Updates, "WindowsSoftToken.exe")).FileVersion + "\n");
+            }
+        }
+    }
+}
