@@ -83,7 +83,7 @@ namespace GalteMex.SoftTokens.Intranet
 
 		public IEnumerable<IToken> getTokens()
 		{
-			return userDN == null ? new List<IToken>() : FindTokens("(galtemexAssignedUser=" + userDN + ")");
+			return userDN == null ? new List<IToken>() : FindTokens("(galtemexAssignedUser=" + userDN + ")", UserAccountName);
 		}
 
 		public IEnumerable<IToken> getTokensGroupable()
@@ -103,7 +103,7 @@ namespace GalteMex.SoftTokens.Intranet
 					var entry = new DirectoryEntry("LDAP://" + global.fullDomain + "/" + member);
 					var name = Single(entry, "sAMAccountName");
 					var user = name == null ? null : UserPrincipal.FindByIdentity(ctx, IdentityType.SamAccountName, name);
-					if (user != null) list.Add(new GroupUserTokens { user = user, tokens = FindTokens("(galtemexAssignedUser=" + member + ")") });
+					if (user != null) list.Add(new GroupUserTokens { user = user, tokens = FindTokens("(galtemexAssignedUser=" + member + ")", name) });
 				}
 			return list;
 		}
@@ -289,9 +289,12 @@ namespace GalteMex.SoftTokens.Intranet
 			}
 		}
 
-		private IEnumerable<IToken> FindTokens(string filter)
+		/// <summary>
+		/// The tokens assigned (as the filter says) to the one user of this account name.
+		/// </summary>
+		private IEnumerable<IToken> FindTokens(string filter, string accountName)
 		{
-			return TokenEntries("(&(objectClass=galtemexToken)" + filter + ")", ConfigDN).Select(e => (IToken)new DirectoryToken(e, global.fullDomain)).ToList();
+			return TokenEntries("(&(objectClass=galtemexToken)" + filter + ")", ConfigDN).Select(e => (IToken)new DirectoryToken(e, accountName)).ToList();
 		}
 
 		private IEnumerable<DirectoryEntry> TokenEntries(string filter, string baseDN)
@@ -358,14 +361,13 @@ namespace GalteMex.SoftTokens.Intranet
 		/// </summary>
 		private class DirectoryToken : IToken
 		{
-			public DirectoryToken(DirectoryEntry entry, string domain)
+			public DirectoryToken(DirectoryEntry entry, string accountName)
 			{
 				Serial = Single(entry, "galtemexSerial");
 				DisplayName = Single(entry, "displayName") ?? "";
 				FriendlyTokenType = Single(entry, "galtemexTokenType");
 				IsDisabled = string.Equals(Single(entry, "galtemexDisabled"), "TRUE", StringComparison.OrdinalIgnoreCase);
-				var user = Single(entry, "galtemexAssignedUser");
-				AssignedUser = new TokenUser(user == null ? null : Single(new DirectoryEntry("LDAP://" + domain + "/" + user), "sAMAccountName"));
+				AssignedUser = new TokenUser(accountName);
 			}
 
 			public string Serial { get; private set; }
