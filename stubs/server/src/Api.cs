@@ -23,7 +23,7 @@ namespace GalteMexServer
         public Api(TokenStore store, string clientKeyHex)
         {
             this.store = store;
-            clientKey = Enumerable.Range(0, clientKeyHex.Length / 2).Select(i => Convert.ToByte(clientKeyHex.Substring(i * 2, 2), 16)).ToArray();
+            clientKey = TokenStore.Hex(clientKeyHex);
         }
 
         public string Call(string function, NameValueCollection form)

@@ -86,7 +86,7 @@ namespace GalteMexServer
             return a == null || a.Count == 0 ? null : a[0].ToString();
         }
 
-        static byte[] Hex(string hex)
+        internal static byte[] Hex(string hex)
         {
             return hex == null ? null : Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
         }
