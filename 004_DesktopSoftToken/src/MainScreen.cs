@@ -520,7 +520,11 @@ namespace DesktopSoftToken
                             serverOffset = newOffset;
 
                         info_label.Text = timeResult;
-                        generateOTP();
+                        // Restart the display loop so the new codes are shown from the current step.
+                        if (mode == "generating" && DesktopSoftTokenProgram.CurrentToken.Cert == null)
+                            TokenGeneratedMode();
+                        else
+                            generateOTP();
                     }));
                 }
             }
@@ -954,6 +958,10 @@ namespace DesktopSoftToken
             replaceCurrentScreen(changePasswordScreen);
             if (mode == "generating")
             {
+                if (timerThread != null)
+                {
+                    timerThread.Abort();
+                }
                 if (DesktopSoftTokenProgram.CurrentToken.Cert == null)
                 {
                     timerThread = new Thread(new ThreadStart(OTPgenloop));

@@ -48,8 +48,16 @@ namespace Server.Tests
 
         internal const string Site = "http://localhost:8097/";
 
-        /// <summary>GET, or a form POST as the pages' scripts send it (name, value, name, value ...).</summary>
+        /// <summary>GET, or a form POST as the pages' scripts send it (name, value, name, value ...);
+        /// sent again while the host starts the site's server again (nginx answers 502).</summary>
         internal static string Http(CookieContainer cookies, string url, params string[] form)
+        {
+            for (int i = 0; ; i++)
+                try { return Send(cookies, url, form); }
+                catch (WebException e) when (i < 30 && (e.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.BadGateway) { Thread.Sleep(1000); }
+        }
+
+        static string Send(CookieContainer cookies, string url, string[] form)
         {
             var request = (HttpWebRequest)WebRequest.Create(url);
             request.CookieContainer = cookies;
@@ -377,6 +385,43 @@ namespace Server.Tests
                 var otps = (List<string>)Member(main, "tokenCache");
                 Assert.Contains(Stands.Otp(seed, 4), otps.Take(2));
                 Assert.DoesNotContain(Stands.Otp(seed), otps);
+            }
+        }
+
+        // The first Generate checks the time: the current step's code is shown, the next step's is the next in line.
+        [Fact]
+        public void AfterTheTimeCheckTheCurrentStepsCodeIsShown()
+        {
+            byte[] seed = Encoding.ASCII.GetBytes("12345678901234567890");
+            while (DateTime.UtcNow.Second % 30 > 25) Thread.Sleep(500);
+            using (var main = Screen(new Token(seed) { CustomerId = "fabrikam-4711(alice)" }))
+            {
+                var handle = main.Handle;
+                main.TokenGeneratedMode();
+                var info = (Control)Member(main, "info_label");
+                var otps = new Func<List<string>>(() => (List<string>)Member(main, "tokenCache"));
+                for (int i = 0; i < 200 && !(info.Text.StartsWith("Using") && otps().Count == 4); i++) { Application.DoEvents(); Thread.Sleep(50); }
+                Assert.Equal(Stands.Otp(seed), ((Control)Member(main, "token_label")).Text);
+                Assert.Equal(Stands.Otp(seed, 1), otps()[0]);
+            }
+        }
+
+        // Change password starts the display loop again and stops the one that ran.
+        [Fact]
+        public void ChangePasswordLeavesOneDisplayLoop()
+        {
+            using (var main = Screen(new Token(Encoding.ASCII.GetBytes("12345678901234567890")) { CustomerId = "fabrikam-4711(alice)" }))
+            using (var timer = new System.Windows.Forms.Timer { Interval = 200 })
+            {
+                var handle = main.Handle;
+                Member(main, "timeChecked", true);
+                main.TokenGeneratedMode();
+                var loop = (Thread)Member(main, "timerThread");
+                timer.Tick += (s, e) => ((Form)Member(main, "currentScreen")).Close();
+                timer.Start();
+                typeof(MainScreen).GetMethod("ChangePasswordHandler", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(main, new object[] { null, EventArgs.Empty });
+                Assert.True(loop.Join(5000));
+                Assert.True(((Thread)Member(main, "timerThread")).IsAlive);
             }
         }
 
