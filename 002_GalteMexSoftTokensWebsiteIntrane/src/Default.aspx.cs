@@ -704,6 +704,7 @@ namespace GalteMex.SoftTokens.Website.Intranet
                                     }
                                 }
                             }
+                            catch (System.Threading.ThreadAbortException) { throw; }
                             catch (System.Exception ex)
                             {
                                 if (string.IsNullOrEmpty(result))

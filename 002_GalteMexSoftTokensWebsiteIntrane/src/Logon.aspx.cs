@@ -392,7 +392,7 @@ namespace GalteMex.SoftTokens.Website.Intranet
                         {
                             logonType = "password";
                         }
-                        else // AppUserOrPass and AppUserThenPass modes
+                        else // Adaptive and Mixed modes
                         {
                             string result;
                             if (!ApiClient.List(getUserGUID(logonUser), null, out result))
@@ -500,6 +500,7 @@ namespace GalteMex.SoftTokens.Website.Intranet
                             errorDetail = Translate(groupMembershipCheckFailed ? "groupMembershipCheckFailed" : "incorrectPassword");
                         }
                     }
+                    catch (System.Threading.ThreadAbortException) { throw; }
                     catch (Exception ex)
                     {
                         errorDetail = Translate("internalErrorL7") + ex.Message;
