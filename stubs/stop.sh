@@ -13,5 +13,6 @@ if [ -f "$RUN/server.pid" ]; then
   rm -f "$RUN/server.pid"
 fi
 [ "$1" = server ] && exit 0
+SITE_RUN=$STUBS/run/server-tests/run bash "$STUBS/site/site.sh" stop  # the copy tests/Server.Tests starts
 bash "$STUBS/site/site.sh" stop
 bash "$STUBS/ldap/slapd.sh" stop

@@ -74,7 +74,7 @@ stop() {
   # The SMTP stand-in is shared by every copy: only the default site's stop ends it.
   for p in "$RUN/fastcgi.pid" $([ "$RUN" = "$ROOT/stubs/run/site" ] && echo "$MAIL/../smtp.pid"); do
     if [ -f "$p" ]; then
-      kids=$(pgrep -P "$(cat "$p")")
+      kids=$(pgrep -P "$(cat "$p")" || true)
       kill "$(cat "$p")" $kids 2>/dev/null || true
       rm -f "$p"
     fi
