@@ -42,15 +42,28 @@ namespace System.DirectoryServices.AccountManagement
             if (string.IsNullOrEmpty(password)) return false;
             var user = UserPrincipal.FindByIdentity(this, IdentityType.SamAccountName, userName);
             if (user == null) return false;
+            // A bind as the user through Mono's LDAP client itself, which binds back anonymously before it disconnects:
+            // disconnecting a user's bind sends an unbind, and the server's closing of the socket races the client's
+            // own shutdown (a NullReferenceException, or Mono aborting the whole process).
+            var conn = new Novell.Directory.Ldap.LdapConnection();
             try
             {
-                using (var entry = new DirectoryEntry("LDAP://" + Server + "/" + user.DistinguishedName, user.DistinguishedName, password, AuthenticationTypes.None))
-                using (var searcher = new DirectorySearcher(entry, "(objectClass=*)", new[] { "cn" }, SearchScope.Base))
-                    return searcher.FindOne() != null;
+                var hostPort = Server.Split(':');
+                conn.Connect(hostPort[0], hostPort.Length > 1 ? int.Parse(hostPort[1]) : 389);
+                conn.Bind(user.DistinguishedName, password);
+                return true;
             }
-            catch (Exception e) when (ResultCode(e) == 49)
+            catch (Novell.Directory.Ldap.LdapException e) when (e.ResultCode == 49)
             {
                 return false;
+            }
+            finally
+            {
+                if (conn.Connected)
+                {
+                    conn.Bind(null, null);
+                    conn.Disconnect();
+                }
             }
         }
 

@@ -120,7 +120,7 @@ namespace Intranet.Tests
         {
             string png = As("alice").CreateTokenLinkAsQRCodeBase64(UserSelectedDeviceType.Android, "", 250, 250, 0);
             using (var bmp = new Bitmap(new MemoryStream(Convert.FromBase64String(png))))
-                CheckLink(new ZXing.BarcodeReader().Decode(bmp).Text, Dir.Alice);
+                CheckLink(new ZXing.BarcodeReader { Options = { PureBarcode = true } }.Decode(bmp).Text, Dir.Alice);  // no quiet zone (margin 0)
         }
 
         [Theory]
