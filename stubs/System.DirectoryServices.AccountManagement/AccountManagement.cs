@@ -106,10 +106,7 @@ namespace System.DirectoryServices.AccountManagement
         static int ResultCode(Exception e)
         {
             for (; e != null; e = e.InnerException)
-            {
-                var p = e.GetType().GetProperty("ResultCode");
-                if (p != null && e.GetType().FullName.StartsWith("Novell.Directory.Ldap")) return (int)p.GetValue(e, null);
-            }
+                if (e is Novell.Directory.Ldap.LdapException ldap) return ldap.ResultCode;
             return -1;
         }
 
