@@ -190,9 +190,11 @@ namespace DesktopSoftTokenLauncher
                 // Setting Proxy to null bypasses the system proxy. Together with the 2.5-second
                 // timeout, this keeps an unreachable server from stalling startup for long.
                 request.Proxy = null;
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                bool bValid = response.StatusCode == HttpStatusCode.OK;
-                return bValid;
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                {
+                    bool bValid = response.StatusCode == HttpStatusCode.OK;
+                    return bValid;
+                }
             }
             catch (Exception e)
             {
