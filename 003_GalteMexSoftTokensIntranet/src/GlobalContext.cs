@@ -123,6 +123,10 @@ namespace GalteMex.SoftTokens.Intranet {
 				this.KEK.Clear();
 			}
 			this.KEK = null;
+			if (this.Generator != null) {
+				this.Generator.Dispose();
+			}
+			this.Generator = null;
 		}
 
 		private void RefreshKek() {

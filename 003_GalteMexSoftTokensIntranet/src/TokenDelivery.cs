@@ -64,7 +64,9 @@ namespace GalteMex.SoftTokens.Intranet
 					throw new Exception("'SMTP enable SSL' should be true, false or omitted");
 				}
 
-				client.Send(mail);
+				using (mail)
+				using (client)
+					client.Send(mail);
 	            return ("sSuccessfully sent.");
 			}
 			catch (Exception ex)
@@ -112,7 +114,9 @@ namespace GalteMex.SoftTokens.Intranet
 				throw new Exception("'SMTP enable SSL' should be true, false or omitted");
 			}
 
-			client.Send(mail);
+			using (mail)
+			using (client)
+				client.Send(mail);
 		}
 
         public static void SendEmail(string emailAddress, string appDownloadURL)
@@ -169,7 +173,9 @@ namespace GalteMex.SoftTokens.Intranet
 				throw new Exception("'SMTP enable SSL' should be true, false or omitted");
 			}
 
-            client.Send(mail);
+            using (mail)
+            using (client)
+                client.Send(mail);
         }
 		
 		public static bool IsValidEmailAddress(string inputEmail)
@@ -256,7 +262,7 @@ namespace GalteMex.SoftTokens.Intranet
 				proxyDetails.Port = (int) Convert.ToUInt16(Config.AppSettings["proxy"].Split(new Char []{':'})[1]);
 				proxyDetails.UseProxy = true;
 				if (!MessageMedia.Messaging.MessageController.TestProxy(proxyDetails))
-					return;
+					throw new SendSMSFailure("the proxy " + Config.AppSettings["proxy"] + " cannot be reached");
 				MessageMedia.Messaging.MessageController.Settings.Proxy = proxyDetails;
 			}
 			
@@ -270,6 +276,8 @@ namespace GalteMex.SoftTokens.Intranet
 					digits += c;
 			}
 			
+			if (digits == "")
+				throw new SendSMSFailure("the mobile number '" + oldmobnumber + "' holds no digits");
 			if (digits[ 0 ] == '+')
 			{
 				account.Country = MessageMedia.Common.Countries.CountryOfPhoneNumber(digits);
@@ -297,16 +305,17 @@ namespace GalteMex.SoftTokens.Intranet
 			}
 
 			if (!MessageMedia.Messaging.MessageController.TestAccount(account))
-				return;
+				throw new SendSMSFailure("the MessageMedia account was refused");
 			
 			MessageMedia.Messaging.MessageController.UserAccount = account;
 			if (MessageMedia.Messaging.MessageController.CheckCreditSynchronous().Balance == 0)
-				return;
+				throw new SendSMSFailure("the MessageMedia account has no credit");
 
 			MessageMedia.Messaging.MessageController.Outbox.Add(new MessageMedia.SMS.SMSMessage(mobnumber,text));
             MessageMedia.Gateway.ActionResult.SendMessagesResult r = MessageMedia.Messaging.MessageController.SendMessagesSynchronous();
 			if (r.Success)
 				return;
+			throw new SendSMSFailure("MessageMedia did not send the message");
 		}
 		
 		public static void SendSMSviaHosted(string mobnumber, string text)
@@ -315,7 +324,7 @@ namespace GalteMex.SoftTokens.Intranet
 			string hostedURL = (Config.AppSettings["SMS Hosted server"] ?? "http://203.0.113.10/") + hostedSmsCustomerID;
 
 			hostedURL += "?to=" + HttpUtility.UrlEncode(mobnumber);
-			hostedURL += "&message=" + text;
+			hostedURL += "&message=" + HttpUtility.UrlEncode(text);
 
 			Trace.Write(string.Format("sending SMS [hosted] to {0} using {1}",mobnumber, hostedURL));
 
@@ -353,7 +362,7 @@ namespace GalteMex.SoftTokens.Intranet
 
 			URL += "?uname=" + Config.AppSettings["SMS SLI account user name"];
 			URL += "&pword=" + Config.AppSettings["SMS SLI account password"];
-			URL += "&msg=" + appDownloadURL;
+			URL += "&msg=" + HttpUtility.UrlEncode(appDownloadURL);
 			URL += "&to=" + HttpUtility.UrlEncode(mobnumber);
 			URL += "&sid=" + Config.AppSettings["SMS SLI sender ID"];
 

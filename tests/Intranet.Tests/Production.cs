@@ -151,7 +151,8 @@ namespace Intranet.Tests
                     HttpListenerContext c;
                     try { c = listener.GetContext(); } catch (Exception) { return; }
                     string body = new StreamReader(c.Request.InputStream).ReadToEnd();
-                    lock (Got) Got.Add(c.Request.HttpMethod + " " + HttpUtility.UrlDecode(c.Request.RawUrl) + " " + HttpUtility.UrlDecode(body));
+                    var q = c.Request.QueryString;  // each parameter decoded on its own: a link must arrive whole in one
+                    lock (Got) Got.Add(c.Request.HttpMethod + " " + c.Request.Url.AbsolutePath + " " + string.Join(" ", q.AllKeys.Select(k => k + "=" + q[k])) + " " + HttpUtility.UrlDecode(body));
                     string path = c.Request.Url.AbsolutePath;
                     string reply = path.StartsWith("/sli") ? "complete: sent" : path.StartsWith("/hosted") ? "ok: sent" : path.StartsWith("/v5") ? "sDone" : path.StartsWith("/fail") ? "error: no" : "OK";
                     c.Response.Close(Encoding.ASCII.GetBytes(reply), false);

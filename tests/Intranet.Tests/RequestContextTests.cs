@@ -126,6 +126,7 @@ namespace Intranet.Tests
         [Theory]
         [InlineData("SMS Hosted customer id", "fab", "SMS Hosted server", "{gw}fail/")]
         [InlineData("SMS SLI provider link prefix", "{gw}fail")]
+        [InlineData("MessageMedia username", "u", "MessageMedia password", "p", "MessageMedia endpoint", "http://localhost:1/")]
         public void SendSms_GatewayRefusal_IsASendSmsFailure(params string[] keysAndValues)
         {
             using (var gw = new Gateway())
