@@ -393,13 +393,15 @@ namespace GalteMex.SoftTokens.Website.Intranet
 
                         try
                         {
-                            WebResponse resp = request.GetResponse();
-                            Stream respStream = resp.GetResponseStream();
+                            using (WebResponse resp = request.GetResponse())
+                            {
+                                Stream respStream = resp.GetResponseStream();
 
-                            byte[] respBytes = ReadStream(respStream);
-                            resp.Close();
-                            // The response is decoded as ASCII, so any non-ASCII byte becomes '?'.
-                            return Encoding.ASCII.GetString(respBytes);
+                                byte[] respBytes = ReadStream(respStream);
+                                resp.Close();
+                                // The response is decoded as ASCII, so any non-ASCII byte becomes '?'.
+                                return Encoding.ASCII.GetString(respBytes);
+                            }
                         }
                         catch (WebException wEx)
                         {

@@ -16,12 +16,11 @@ namespace GalteMex.SoftTokens.Website.Intranet
     public static class ApiConfig
     {
         private static readonly Object lockcfg = new Object();
-        private static readonly Regex regexTimeoutCheck = new Regex(@"^\d{1,3}$");
+        private static readonly Regex regexTimeoutCheck = new Regex(@"^[1-9]\d{0,2}$");
         /// <summary>
-        /// At least 32 hex digits; an odd count fails later when the final pair cut runs past the
-        /// end of the string.
+        /// At least 16 pairs of hex digits.
         /// </summary>
-        private static readonly Regex regexClientKeyCheck = new Regex(@"^[a-fA-F0-9]{32,}$");
+        private static readonly Regex regexClientKeyCheck = new Regex(@"^([a-fA-F0-9]{2}){16,}$");
 
 		private static bool parsed_s = false;
 
@@ -108,8 +107,6 @@ namespace GalteMex.SoftTokens.Website.Intranet
 						HttpContext.Current.Trace.Write("Invalid data for 'API timeout' configuration element. The valid range is 1 - 999.");
 						return;
 					}
-					// Up to three digits are accepted, so 0 passes the pattern despite the message
-					// giving 1 - 999.
 					Timeout = Convert.ToInt32(str);
 				}
 

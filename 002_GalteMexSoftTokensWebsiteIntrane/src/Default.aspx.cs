@@ -118,7 +118,7 @@ namespace GalteMex.SoftTokens.Website.Intranet
                 if (Request.PathInfo != "/")
                 {
                     var urlParams = Request.PathInfo.Split('/').Skip(1).ToArray();
-                    for (int i = 0; i < urlParams.Length; i += 2)
+                    for (int i = 0; i + 1 < urlParams.Length; i += 2)
                     {
                         var paramName = urlParams[i];
                         var paramValue = urlParams[i + 1];
@@ -298,7 +298,7 @@ namespace GalteMex.SoftTokens.Website.Intranet
             try
             {
                 var Req = (HttpWebRequest)System.Net.WebRequest.Create(URL);
-                Req.BeginGetResponse(null, null);
+                Req.BeginGetResponse(ar => { try { Req.EndGetResponse(ar).Close(); } catch (Exception) { } }, null);
             }
             catch (Exception ex)
             {
@@ -810,7 +810,7 @@ namespace GalteMex.SoftTokens.Website.Intranet
                         SendJsonResponse(rep4);
                         debug("Init - finished processing v5");
                     }
-                    else if (action.StartsWith(ACTION_MANAGE))
+                    else if (action.StartsWith(ACTION_MANAGE) && ManagementEnabled)
                     {
                         debug("Init - processing action manage");
 
@@ -840,7 +840,7 @@ namespace GalteMex.SoftTokens.Website.Intranet
                                 {
                                     dname = dname.Substring(0, 6) + " " + dname.Substring(dname.Length - 12, 12);
                                 }
-                                j += string.Format(@"{{'name':'{0}','id':'{1}','type':'{2}','isDisabled':'{3}','user':'{4}'}},", dname, serialno, ent.FriendlyTokenType, ent.IsDisabled, ent.AssignedUser.AccountName);
+                                j += string.Format(@"{{'name':'{0}','id':'{1}','type':'{2}','isDisabled':'{3}','user':'{4}'}},", dname, HttpUtility.JavaScriptStringEncode(serialno), ent.FriendlyTokenType, ent.IsDisabled, HttpUtility.JavaScriptStringEncode(ent.AssignedUser == null ? "" : ent.AssignedUser.AccountName));
                             }
 
                             j = j.Substring(0, j.Length - 1) + "]";
@@ -925,7 +925,7 @@ namespace GalteMex.SoftTokens.Website.Intranet
                         }
                         
                         string result;
-                        if (ScopedAccountName == null)
+                        if (ScopedAccountName != null)
                         {                            // Go forward, not yet confirmed
                             var jsonResult = ApiClient.AnonVerifyOtp( usernameText, provisionOtp, out result );
                             if (! jsonResult)
@@ -1018,6 +1018,7 @@ namespace GalteMex.SoftTokens.Website.Intranet
                 {
                     debug("Init - additional exception trace: {0}", first.StackTrace);
                 }
+                if (first is InvalidStateException) SendJsonResponse(new SendResponse { Result = false, Message = first.Message });
             }
         }
 
@@ -1099,8 +1100,8 @@ namespace GalteMex.SoftTokens.Website.Intranet
 
             Trace.Warn("Intranet", "Exception", exc);
 
-            // IIS restarts once this request ends; Mono would at once, breaking the transfer below: restart shortly after.
-            System.Threading.ThreadPool.QueueUserWorkItem(delegate { System.Threading.Thread.Sleep(1000); RestartWebApplication(); });
+            // The global state is made afresh on the next request; the logons and sessions of the other users stay.
+            Application["global state"] = null;
 
             // Redirect to appropriate warning/error page
             if (exc is KekLoadError)

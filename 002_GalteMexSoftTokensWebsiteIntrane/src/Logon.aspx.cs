@@ -83,14 +83,15 @@ namespace GalteMex.SoftTokens.Website.Intranet
             DirectorySearcher search = new DirectorySearcher(entry);
             search.SearchScope = SearchScope.Subtree;
             search.ReferralChasing = ReferralChasingOption.All;
-            // The name is escaped so that characters such as *, ( and ) match literally instead of
-            // changing the filter.
-            search.Filter = "(sAMAccountName=" + EscapeLdapFilterValue(name) + ")";
+            // The account part of "DOMAIN\user" is escaped so that characters such as *, ( and ) match
+            // literally instead of changing the filter.
+            search.Filter = "(sAMAccountName=" + EscapeLdapFilterValue(name.Substring(name.IndexOf('\\') + 1)) + ")";
 
             SearchResult result = search.FindOne();
 
             // FindOne returns null when no account matches, so this line then throws, and callers
-            // must expect an exception for unknown names.
+            // must expect an exception for unknown names. The entry shares the searcher's connection:
+            // disposing it releases that connection.
             DirectoryEntry entryToUpdate = result.GetDirectoryEntry();
 
             return entryToUpdate;
@@ -372,11 +373,12 @@ namespace GalteMex.SoftTokens.Website.Intranet
                             SendJsonResponse(new SendResponse { Result = false, Message = Translate("internalErrorL2") });
                         }
                         catch (System.Threading.ThreadAbortException) { throw; }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            SendJsonResponse(new SendResponse { Result = false, Message = Translate("internalErrorL7") + ex.Message });
                         }
                         // SendJsonResponse ends the response with Response.End. Errors in the
-                        // block above are discarded and no reply body is written.
+                        // block above are answered as in the second step.
                         return;
                     }
                 }
@@ -542,15 +544,16 @@ namespace GalteMex.SoftTokens.Website.Intranet
                 {
                     try
                     {
-                        DirectoryEntry entryToUpdate = getEntry(logonUserWithDomain);
+                        using (DirectoryEntry entryToUpdate = getEntry(logonUserWithDomain))
+                        {
+                            entryToUpdate.Properties["sn"].Value = txtUserLastName;
+                            entryToUpdate.Properties["givenName"].Value = txtUserFirstName;
+                            entryToUpdate.Properties["mobile"].Value = txtUserPhoneNumber;
+                            entryToUpdate.Properties["telephoneNumber"].Value = txtUserWorkPhoneNumber;
+                            entryToUpdate.Properties["mail"].Value = txtUserEmailAddress;
 
-                        entryToUpdate.Properties["sn"].Value = txtUserLastName;
-                        entryToUpdate.Properties["givenName"].Value = txtUserFirstName;
-                        entryToUpdate.Properties["mobile"].Value = txtUserPhoneNumber;
-                        entryToUpdate.Properties["telephoneNumber"].Value = txtUserWorkPhoneNumber;
-                        entryToUpdate.Properties["mail"].Value = txtUserEmailAddress;
-
-                        entryToUpdate.CommitChanges();
+                            entryToUpdate.CommitChanges();
+                        }
                     }
                     catch (DirectoryServicesCOMException ex)
                     {
@@ -602,15 +605,18 @@ namespace GalteMex.SoftTokens.Website.Intranet
                 // only this one. It accepts only certificates with no policy errors.
                 System.Net.ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(AcceptAllCertifications);
                 HttpWebRequest myRequest = (HttpWebRequest)WebRequest.Create(URL);
-                HttpWebResponse myResponse = (HttpWebResponse)myRequest.GetResponse();
+                using (HttpWebResponse myResponse = (HttpWebResponse)myRequest.GetResponse())
+                {
+                    // The body is always decoded as code page 1252, whatever charset the server
+                    // declares.
+                    using (StreamReader reader = new StreamReader(myResponse.GetResponseStream(), Encoding.GetEncoding(1252)))
+                    {
+                        response = reader.ReadToEnd();
 
-                // The body is always decoded as code page 1252, whatever charset the server
-                // declares.
-                StreamReader reader = new StreamReader(myResponse.GetResponseStream(), Encoding.GetEncoding(1252));
-                response = reader.ReadToEnd();
-
-                reader.Close();
-                myResponse.Close();
+                        reader.Close();
+                        myResponse.Close();
+                    }
+                }
 
             }
             catch (Exception e)

@@ -111,9 +111,8 @@ namespace GalteMex.ActiveDirectory.Library
     public static class LdapConnectionWithLogging
     {
         /// <summary>
-        /// Checks the password of "user" or "DOMAIN\user" in the domain. Written from its caller (Default's login
-        /// action): the scoped name (DOMAIN\user) comes back only for credentials the domain refused, null when
-        /// they were accepted.
+        /// Checks the password of "user" or "DOMAIN\user" in the domain: the scoped name (DOMAIN\user) comes back
+        /// for credentials the domain accepted, null when it refused them.
         /// </summary>
         public static bool ValidateDomainCredentials(string userName, string password, out string scopedAccountName)
         {
@@ -122,7 +121,7 @@ namespace GalteMex.ActiveDirectory.Library
             bool valid = ctx.ValidateCredentials(account, password);
             System.Diagnostics.Trace.TraceInformation("Domain credentials of {0}: {1}", userName, valid ? "accepted" : "refused");
             using (var dc = new DomainContext())
-                scopedAccountName = valid ? null : dc.NetbiosName + "\\" + account;
+                scopedAccountName = valid ? dc.NetbiosName + "\\" + account : null;
             return valid;
         }
     }

@@ -49,7 +49,7 @@ start() {
   fi
   if ! kill -0 "$(cat "$RUN/fastcgi.pid" 2>/dev/null)" 2>/dev/null; then
     # As IIS does with its worker process, a server that ended (Mono may crash while the site unloads
-    # itself after an error page) is started again.
+    # itself) is started again.
     MONO_IOMAP=all HOME="$RUN/home" nohup bash -c "while :; do fastcgi-mono-server4 --applications='/:$SITE' \
       --socket='tcp:127.0.0.1:$FCGI' --logfile='$RUN/fastcgi.log' --loglevels=Standard; sleep 1; done" \
       >"$RUN/fastcgi.out" 2>&1 &

@@ -66,7 +66,7 @@ namespace Intranet.Tests
         [InlineData("1000", false)]
         [InlineData("-5", false)]
         [InlineData("abc", false)]
-        [InlineData("0", true)]
+        [InlineData("0", false)]
         [InlineData("", true)]
         public void Parse_Timeout_TakesUpToThreeDigits(string timeout, bool valid)
         {

@@ -119,14 +119,6 @@ namespace Intranet.Tests
                 return req;
             }).Content.ReadAsStringAsync().Result;
         }
-
-        /// <summary>Default's error handling restarts the site a second after an error page: wait, sending nothing while
-        /// Mono unloads the application (a request then can crash the server), until it has (the logon is gone).</summary>
-        public void WaitForRestart()
-        {
-            Thread.Sleep(5000);
-            for (int i = 0; i < 30 && Get("Default.aspx").StatusCode != HttpStatusCode.Found; i++) Thread.Sleep(1000);
-        }
     }
 
     /// <summary>A local SMS gateway: records each request and answers as the gateway its path names expects.</summary>

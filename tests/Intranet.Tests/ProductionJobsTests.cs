@@ -16,8 +16,6 @@ namespace Intranet.Tests
         public ProductionJobsTests(ProductionSite site)
         {
             this.site = site;
-            // Mono's fastcgi server may die when the site restarts after an error page: start brings it back.
-            Assert.Equal(0, site.Run("start"));
             b = new Browser(site);
             Dir.Set(Dir.Config, "galtemexKEK", "1e86f7badaa4a86b691941fa0ef9968156247e667ce1bc6c");
             Dir.Set("cn=200000000004," + Dir.Hard, "galtemexAssignedUser", Dir.Alice, "galtemexDisabled", "FALSE");
@@ -25,7 +23,7 @@ namespace Intranet.Tests
 
         private string Text(string page) => System.Text.RegularExpressions.Regex.Replace(page, "<[^>]*>", "");
 
-        /// <summary>On a copy of its own: Default restarts the site after an error page, which Mono's server may not survive.</summary>
+        /// <summary>On a copy of its own, so that the other jobs never meet its error pages.</summary>
         [Fact]
         public void Job1_NoKekAndDirectoryDown_ShowTheirErrorPages()
         {
@@ -43,9 +41,9 @@ namespace Intranet.Tests
             Assert.Equal(HttpStatusCode.InternalServerError, r.StatusCode);
             Assert.Contains("No key encryption key", r.Content.ReadAsStringAsync().Result);
             Dir.Set(Dir.Config, "galtemexKEK", "1e86f7badaa4a86b691941fa0ef9968156247e667ce1bc6c", "galtemexKEKUsn", (usn + 2).ToString());
-            b.WaitForRestart();
+            System.Threading.Thread.Sleep(3000);
+            Assert.Contains("<b id=\"userName\">Alice Andrews</b>", b.Page());  // the logon outlives the error page
 
-            Assert.Equal("", b.Logon("alice", "Alice-pass1"));
             Assert.Equal(0, site.Run("stop", "stubs/ldap/slapd.sh"));
             try
             {
@@ -54,7 +52,6 @@ namespace Intranet.Tests
                 Assert.Contains("Cannot connect to the configuration server", r.Content.ReadAsStringAsync().Result);
             }
             finally { Assert.Equal(0, site.Run("start", "stubs/ldap/slapd.sh")); }
-            b.WaitForRestart();
         }
 
         [Fact]
@@ -77,7 +74,7 @@ namespace Intranet.Tests
         [Fact]
         public void Job3_ContactDetails_UpdateTheDirectory_AllFieldsRequired()
         {
-            Assert.Equal("", b.Logon("dave", "Dave-pass1"));
+            Assert.Equal("", b.Logon("FABRIKAM\\dave", "Dave-pass1"));
             string[] fields = { "txtUserFirstName", "David", "txtUserLastName", "Dunne", "txtUserEmailAddress", "dave@fabrikam.example", "txtUserPhoneNumber", "0400 111 222", "txtUserWorkPhoneNumber", "02 9999 0000" };
             Assert.Contains("location.href = 'Default.aspx'", b.Post("Logon.aspx", fields));
             const string dave = "cn=Dave Dunn,ou=Users,dc=fabrikam,dc=example";
@@ -135,6 +132,7 @@ namespace Intranet.Tests
         {
             Assert.Equal("", b.Logon("alice", "Alice-pass1"));
             Assert.Equal("{\"Result\":false,\"Message\":\"Invalid user name or password.\"}", b.Act("login", "username", "bob", "password", "Alice-pass1", "otp", "123456"));
+            Assert.Equal("{\"Result\":false,\"Message\":\"Invalid user name or password.\"}", b.Act("login", "password", "Bob-pass1", "otp", "123456"));  // a check that fails
             // Right credentials go on to the OTP check of the server stand-in (or say it is unreachable).
             Assert.DoesNotContain("Invalid user name or password.", b.Act("login", "username", "FABRIKAM\\bob", "password", "Bob-pass1", "otp", "000000"));
         }

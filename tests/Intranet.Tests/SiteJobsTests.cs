@@ -106,11 +106,7 @@ namespace Intranet.Tests
         [InlineData("", "email", "email", "bob@example.com", "{\"Result\":true,\"Message\":\"The token link was sent by e-mail to bob@example.com\"}")]
         [InlineData("", "feedback-yes", "", "", "{\"Result\":true,\"Message\":\"Thank you: your token is activated.\"}")]
         [InlineData("", "feedback-no", "textFeedback", "no", "{\"Result\":true,\"Message\":\"Feedback received.\"}")]
-        [InlineData("", "manage-get", "", "", "{\"Result\":true,\"Message\":\"{\\u0027tokenData\\u0027:[],\\u0027userData\\u0027:null}\"}")]
-        [InlineData("", "manage-unassign-S1", "", "", "{\"Result\":false,\"Message\":\"The token could not be unassigned.\"}")]
-        [InlineData("", "manage-enable-S1", "", "", "{\"Result\":false,\"Message\":\"The token could not be enabled.\"}")]
-        [InlineData("", "manage-disable-S1", "", "", "{\"Result\":false,\"Message\":\"The token could not be disabled.\"}")]
-        [InlineData("", "manage-pin-S1 1234", "", "", "{\"Result\":false,\"Message\":\"The PIN could not be set.\"}")]
+        [InlineData("", "manage-disable-S1", "", "", "{\"Result\":false,\"Message\":\"Unable to complete the action.\"}")]  // management is off in test mode
         [InlineData("/sms_available/false", "sms", "mobile", "0499", "{\"Result\":false,\"Message\":\"Unable to complete the action.\"}")]
         public void Job2_EachActionAnswersAsTheTestContextMakesIt(string pathInfo, string action, string field, string value, string json)
         {
@@ -144,9 +140,7 @@ namespace Intranet.Tests
         [Fact]
         public void Job3_WrongSessionIdIsRefused()
         {
-            string reply = Post("Default.aspx", "feedback-yes", "not-the-session");
-            Assert.StartsWith("<!DOCTYPE html>", reply.TrimStart());
-            Assert.DoesNotContain("\"Result\"", reply);
+            Assert.Equal("{\"Result\":false,\"Message\":\"Your session has changed; please reload the page.\"}", Post("Default.aspx", "feedback-yes", "not-the-session"));
         }
 
         [Fact]
