@@ -83,8 +83,7 @@ namespace DesktopSoftToken
             byte[] data = new byte[(tokenSeed.Length + 2) / ivLength * ivLength + ivLength];
             byte[] addition = new byte[data.Length - tokenSeed.Length];
             Array.Copy(tokenSeed, data, tokenSeed.Length);
-            var rnd = new RNGCryptoServiceProvider();
-            rnd.GetBytes(addition); //The padding to even the 16 byte bounds gets filled with random values.
+            RandomNumberGenerator.GetBytes(addition); //The padding to even the 16 byte bounds gets filled with random values.
             Array.Copy(addition, 0, data, tokenSeed.Length, addition.Length);
             data[data.Length - 1] = 0;  //!This byte needs to be 0 when decrypted, otherwise decryption fails!
                    
@@ -197,7 +196,10 @@ namespace DesktopSoftToken
                     cs.Write(passwordData, 0, passwordData.Length);
                 }
 
-                return ms.ToArray();
+                // Rijndael takes 16, 24 or 32 bytes: a password under 8 bytes gives 8 (padded here with zeros), one of
+                // 32 bytes or more gives 40 or more (the last 32 are kept, which depend on all of the password).
+                byte[] key = ms.ToArray();
+                return key.Length < 16 ? key.Concat(new byte[8]).ToArray() : key.Skip(Math.Max(0, key.Length - 32)).ToArray();
             }
         }
 
@@ -255,6 +257,7 @@ namespace DesktopSoftToken
                     
             //compute the HMAC-SHA1 hash.
             byte[] hash = hmac.ComputeHash(challenge);
+            hmac.Dispose();
 
             //get the last 4 bytes of the hash (techniquely the last digit determines which byte to start from)
             //take the last 4 bytes, this function limites its range to 16 digits in decimal)

@@ -25,7 +25,7 @@ namespace DesktopSoftToken
         /// <summary>
         /// The URL of the Provisioning Server
         /// </summary>                
-        internal static readonly string BASE_PROVISIONING_URL = "http://mobile.fabrikam.example/5a/Default.aspx";
+        internal static readonly string BASE_PROVISIONING_URL = "https://mobile.fabrikam.example/5a/Default.aspx";
         /// <summary>
         /// The URL of the ThemeProvider
         /// </summary>
@@ -236,7 +236,16 @@ namespace DesktopSoftToken
                 tokenInput = tokenInput.Remove(0, Token.V5Prolog.Length);
             } 
 
-            Token tokenOut = JsonConvert.DeserializeObject<Token>(tokenInput);
+            Token tokenOut;
+            try
+            {
+                tokenOut = JsonConvert.DeserializeObject<Token>(tokenInput);
+            }
+            catch (JsonException e)
+            {
+                MessageBox.Show("Cannot read token, error: " + e.Message, "Token error");
+                return null;
+            }
 
             if (tokenOut != null)
             {
@@ -499,6 +508,15 @@ namespace DesktopSoftToken
                     catch (Exception e)
                     {
                         Console.WriteLine(e);
+                        // As when the download fails: the token without the theme.
+                        tempToken.SetUnencryptedSeed(initialUnencryptedSeed, cert);
+                        tempToken.TokenSerial = tokenSerial;
+                        tempToken.CustomerId = CustomerID;
+                        return tempToken;
+                    }
+                    finally
+                    {
+                        zip1.Dispose();
                     }
                                             
 
@@ -554,7 +572,7 @@ namespace DesktopSoftToken
             {
                 MessageBox.Show("FIPS mode is supported only on Windows Vista or Windows Server 2008 and higher",
                 "Error - not supported", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                Application.Exit();
+                Environment.Exit(1);
             }
         }
 

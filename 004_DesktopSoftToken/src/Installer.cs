@@ -37,8 +37,7 @@ namespace DesktopSoftToken
         public Installer()
         {
             InitializeComponent();
-            // The token store is reset both when the installer object is built and on uninstall.
-            Util.ResetStore();
+            // The token store is reset on uninstall only: the object is built for install and commit too.
         }
 
 

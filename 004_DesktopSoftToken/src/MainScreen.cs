@@ -383,6 +383,7 @@ namespace DesktopSoftToken
             trayMenu.MenuItems.Add("New Token", LoadTokenHandler);
             trayMenu.MenuItems.Add(ClipboardMenuItem);
             trayMenu.MenuItems.Add(GenerateMenuItem);
+            trayMenu.MenuItems.Add(TokenManagementItem);
             trayMenu.MenuItems.Add(ChangePasswordMenuItem);
             trayMenu.MenuItems.Add(TimeCheckMenuItem);
             trayMenu.MenuItems.Add(AboutMenuItem);
@@ -592,6 +593,10 @@ namespace DesktopSoftToken
             info_label.Hide();
             token_label.Hide();
             actionButton.BackgroundImage = global::DesktopSoftToken.Properties.Resources.generate;
+            // Taken off first, so that each handler stays attached once however often this mode is entered.
+            actionButton.MouseDown -= new System.Windows.Forms.MouseEventHandler(this.actionButton_MouseDown);
+            actionButton.MouseEnter -= new EventHandler(this.actionButton_MouseEnter);
+            actionButton.MouseLeave -= new EventHandler(this.actionButton_MouseLeave);
             actionButton.MouseDown += new System.Windows.Forms.MouseEventHandler(this.actionButton_MouseDown);
             actionButton.MouseEnter += new EventHandler(this.actionButton_MouseEnter);
             actionButton.MouseLeave += new EventHandler(this.actionButton_MouseLeave);
@@ -805,7 +810,15 @@ namespace DesktopSoftToken
                     PublicKey key = cert.PublicKey;
                     RSACryptoServiceProvider rsa = (RSACryptoServiceProvider)key.Key;
                     SHA1 sha1 = System.Security.Cryptography.SHA1.Create();
-                    sha1.ComputeHash(DesktopSoftTokenProgram.CurrentToken.challenge, 0, DesktopSoftTokenProgram.CurrentToken.challenge.Length);
+                    // The server signs the app's challenge with its certificate's key; any other reply is refused.
+                    if (!rsa.VerifyHash(sha1.ComputeHash(DesktopSoftTokenProgram.CurrentToken.challenge, 0, DesktopSoftTokenProgram.CurrentToken.challenge.Length),
+                        CryptoConfig.MapNameToOID("SHA1"), Util.URLdecode(response2[0])))
+                    {
+                        DesktopSoftTokenProgram.CurrentToken.state = MutualState.ERROR;
+                        if (!bClosing)
+                            this.Invoke((MethodInvoker)(() => updateView()));
+                        return;
+                    }
                     DesktopSoftTokenProgram.CurrentToken.state = MutualState.TOKEN_READY;
                     DesktopSoftTokenProgram.CurrentToken.challenge = Util.URLdecode(response2[1]);
                     break;
@@ -894,8 +907,9 @@ namespace DesktopSoftToken
             Int64 epochtime = (Int64)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds + (DesktopSoftToken.Properties.Settings.Default.serverTime ? (serverOffset != null ? (long) serverOffset : 0) : 0);
             epochtime /= tokenRefreshTime;
 
-            // record hash and time
-            genLogData.AddLast(new logData(ByteArrayToString(key), DateTime.UtcNow, epochtime));
+            // record hash and time (the display loop and the time check both get here)
+            lock (genLogData)
+                genLogData.AddLast(new logData(ByteArrayToString(key), DateTime.UtcNow, epochtime));
 
             // generate the next few (5) time based tokens
             List<String> newTokenCache = new List<String>();

@@ -102,6 +102,8 @@ namespace DesktopSoftToken.Tests
             return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 
+        const string PlainProvisioningUrl = "http://mobile.fabrikam.example/5a/Default.aspx";
+
         static void UseProxy(int port)
         {
             Settings.Default.UseProxy = true;
@@ -216,8 +218,8 @@ namespace DesktopSoftToken.Tests
             Assert.Equal(port, Settings.Default.ProxyPort);
             Assert.False(Settings.Default.serverTime);
 
-            Assert.Equal("1234", Util.LoadURL(DesktopSoftTokenProgram.BASE_PROVISIONING_URL));
-            Assert.Equal("GET " + DesktopSoftTokenProgram.BASE_PROVISIONING_URL + " HTTP/1.1", requests.Single());
+            Assert.Equal("1234", Util.LoadURL(PlainProvisioningUrl));
+            Assert.Equal("GET " + PlainProvisioningUrl + " HTTP/1.1", requests.Single());
 
             NoToken();
             using (var main = new MainScreen(0))
@@ -260,6 +262,10 @@ namespace DesktopSoftToken.Tests
             Assert.StartsWith(Token.V5Prolog, Util.ReadIsolatedFileString("old/token.json"));
             Assert.True(DesktopSoftTokenProgram.LoadToken("old").V5);
             Assert.Equal(Seed, Open("old", "pw"));
+
+            // A password of 32 bytes or more (and, on .NET, one under 8) still makes a key Rijndael takes.
+            Store("long", new string('p', 32), v5: false);
+            Assert.Equal(Seed, Open("long", new string('p', 32)));
         }
 
         // A leftover .v5 side file replaces token.json and is removed.
@@ -302,15 +308,29 @@ namespace DesktopSoftToken.Tests
             Assert.False(Util.GetFipsMode());
         }
 
-        // Job 8
+        // Job 8: installing (the installer object is built) keeps the tokens; uninstalling empties the store.
         [Fact]
         public void UninstallEmptiesTheTokenStore()
         {
-            var installer = new DesktopSoftToken.Installer();
             Store("alice", "pw");
             Store("bob", "pw");
+            var installer = new DesktopSoftToken.Installer();
+            Assert.Equal(2, DesktopSoftTokenProgram.getTokenNumber());
             installer.Uninstall(new Hashtable());
             Assert.Empty(DesktopSoftTokenProgram.getTokenNames());
+        }
+
+        // A token file cut short is reported (the message is closed here) and not loaded.
+        [Fact]
+        public void TruncatedTokenFileIsNotLoaded()
+        {
+            Util.WriteIsolatedFileString("alice/token.json", "{\"customerId\":\"al");
+            using (var timer = new System.Windows.Forms.Timer { Interval = 200 })
+            {
+                timer.Tick += (s, e) => Application.OpenForms.Cast<Form>().ToList().ForEach(f => f.Close());
+                timer.Start();
+                Assert.Null(DesktopSoftTokenProgram.LoadToken("alice"));
+            }
         }
 
         // Job 9 (the app's side): GetCode sends the RSA public key, PollToken unwraps the seed
@@ -342,11 +362,24 @@ namespace DesktopSoftToken.Tests
                 return "f";
             }, requests));
 
+            // The provisioning server is reached over TLS: the proxy on the way sees only the tunnel, not the key.
             RSACryptoServiceProvider provider = null;
             bool worked;
-            Assert.Equal("CODE42", DesktopSoftTokenProgram.GetCode(ref provider, out worked));
-            Assert.True(worked);
-            Token token = DesktopSoftTokenProgram.PollToken(provider, "CODE42");
+            DesktopSoftTokenProgram.GetCode(ref provider, out worked);
+            Assert.Equal("CONNECT mobile.fabrikam.example:443 HTTP/1.1", requests.Single());
+
+            // The exchange itself, with this proxy standing as the server over plain HTTP.
+            FieldInfo url = typeof(DesktopSoftTokenProgram).GetField("BASE_PROVISIONING_URL", BindingFlags.Static | BindingFlags.NonPublic);
+            string shipped = (string)url.GetValue(null);
+            url.SetValue(null, PlainProvisioningUrl);
+            Token token;
+            try
+            {
+                Assert.Equal("CODE42", DesktopSoftTokenProgram.GetCode(ref provider, out worked));
+                Assert.True(worked);
+                token = DesktopSoftTokenProgram.PollToken(provider, "CODE42");
+            }
+            finally { url.SetValue(null, shipped); }
 
             Assert.Contains(requests, r => r.Contains("?type=device&action=query&id=CODE42"));
             Assert.Equal("Fabrikam(alice)", token.CustomerId);

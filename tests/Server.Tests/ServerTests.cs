@@ -446,6 +446,22 @@ namespace Server.Tests
             }
         }
 
+        // A reply not signed with the key of the token's certificate (here the CA's, not the server's) is refused.
+        [Fact]
+        public void MutualAuthenticationRefusesAReplyNotSignedWithTheCertificatesKey()
+        {
+            byte[] cert = new X509Certificate2(Path.Combine(Stands.Root, "stubs/run/server/tls/ca.crt")).RawData;
+            using (var main = Screen(new Token(Encoding.ASCII.GetBytes("12345678901234567890"), cert) { CustomerId = "fabrikam-4711(alice)", TokenSerial = "200000000001" }))
+            {
+                var handle = main.Handle;
+                var info = (Control)Member(main, "info_label");
+                new Thread(() => typeof(MainScreen).GetMethod("MutualAuthThread", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(main, null)) { IsBackground = true }.Start();
+                for (int i = 0; i < 200 && !info.Text.EndsWith("Error!") && !info.Text.EndsWith("Token Ready"); i++) { Application.DoEvents(); Thread.Sleep(50); }
+                Assert.Equal("Mutual Auth: Error!", info.Text);
+                Assert.DoesNotMatch("^[0-9]{6}$", ((Control)Member(main, "token_label")).Text);
+            }
+        }
+
         [Fact]
         public void OtpAndResponseFollowRfc4226()
         {

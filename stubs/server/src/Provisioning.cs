@@ -3,11 +3,13 @@
 // ('s' + the seed wrapped with that key, OAEP), cert, done (the JSON PollToken reads). type=intranet
 // action=send: what the site's RequestContext.SendDataEncrypted posts for a code (the seed 3DES-encrypted
 // with the KEK). type=mutual: apprequest, appcheck, appfinalise as the desktop's MutualAuthThread calls
-// them, and serverconfirm, where the server side enters the response code the app shows.
+// them (appcheck answers the app's challenge signed with the key of the server certificate the token holds,
+// and the server's challenge), and serverconfirm, where the server side enters the response code the app shows.
 // Binary values travel as the desktop's Util.URLencode writes them: Base64, '-' for '+', '_' for '/', no '='.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Configuration;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -15,7 +17,9 @@ using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
+using Mono.Security.Cryptography;
 
 namespace GalteMexServer
 {
@@ -150,7 +154,7 @@ namespace GalteMexServer
                     mutuals[tokenId] = mutual;
                     return "s";
                 case "appcheck":
-                    return mutual == null ? "fNo request" : "s" + TokenStore.Response(token.Seed, mutual.AppChallenge) + " " + Encode(mutual.ServerChallenge);
+                    return mutual == null ? "fNo request" : "s" + Encode(Sign(mutual.AppChallenge)) + " " + Encode(mutual.ServerChallenge);
                 case "serverconfirm":
                     if (mutual == null || form["response"] != TokenStore.Response(token.Seed, mutual.ServerChallenge)) return "fWrong response";
                     mutual.Confirmed = true;
@@ -161,6 +165,17 @@ namespace GalteMexServer
                     return "s";
             }
             return "fUnknown action";
+        }
+
+        /// <summary>The SHA-1 of the challenge signed (PKCS #1) with the server certificate's key, the PEM file
+        /// App.config's "certificate key" names (relative to this program's folder).</summary>
+        static byte[] Sign(byte[] challenge)
+        {
+            string pem = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["certificate key"]));
+            var info = new PKCS8.PrivateKeyInfo(Convert.FromBase64String(Regex.Replace(pem, "-----[^-]+-----|\\s", "")));
+            using (RSA rsa = PKCS8.PrivateKeyInfo.DecodeRSA(info.PrivateKey))
+            using (SHA1 sha1 = SHA1.Create())
+                return rsa.SignHash(sha1.ComputeHash(challenge), HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
         }
 
         const string ThemeVersion = "1";
