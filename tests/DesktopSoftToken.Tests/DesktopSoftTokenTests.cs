@@ -372,6 +372,9 @@ namespace DesktopSoftToken.Tests
             FieldInfo url = typeof(DesktopSoftTokenProgram).GetField("BASE_PROVISIONING_URL", BindingFlags.Static | BindingFlags.NonPublic);
             string shipped = (string)url.GetValue(null);
             url.SetValue(null, PlainProvisioningUrl);
+            // An earlier theme of the account, where SaveTheme puts it, is found and removed.
+            string oldTheme = DesktopSoftTokenProgram.ThemeDataPath + "Fabrikam(alice)";
+            Directory.CreateDirectory(oldTheme);
             Token token;
             try
             {
@@ -380,6 +383,7 @@ namespace DesktopSoftToken.Tests
                 token = DesktopSoftTokenProgram.PollToken(provider, "CODE42");
             }
             finally { url.SetValue(null, shipped); }
+            Assert.False(Directory.Exists(oldTheme));
 
             Assert.Contains(requests, r => r.Contains("?type=device&action=query&id=CODE42"));
             Assert.Equal("Fabrikam(alice)", token.CustomerId);
