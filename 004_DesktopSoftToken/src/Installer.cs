@@ -37,7 +37,14 @@ namespace DesktopSoftToken
         public Installer()
         {
             InitializeComponent();
-            // The token store is reset on uninstall only: the object is built for install and commit too.
+        }
+
+        protected override void OnBeforeUninstall(IDictionary savedState)
+        {
+            // The token store is reset when an uninstall begins (the object is built for install and
+            // commit too; Mono's installutil calls no Uninstall) and on uninstall.
+            base.OnBeforeUninstall(savedState);
+            Util.ResetStore();
         }
 
 
