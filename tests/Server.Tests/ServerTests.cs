@@ -425,18 +425,24 @@ namespace Server.Tests
             }
         }
 
+        /// <summary>The screen of a stored token holding the certificate in certFile, its mutual authentication started.</summary>
+        static MainScreen MutualAuthScreen(string certFile)
+        {
+            byte[] cert = new X509Certificate2(Path.Combine(Stands.Root, certFile)).RawData;
+            var main = Screen(new Token(Encoding.ASCII.GetBytes("12345678901234567890"), cert) { CustomerId = "fabrikam-4711(alice)", TokenSerial = "200000000001" });
+            var handle = main.Handle;
+            new Thread(() => typeof(MainScreen).GetMethod("MutualAuthThread", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(main, null)) { IsBackground = true }.Start();
+            return main;
+        }
+
         // Job 5: a stored token with a certificate: the app sends its challenge, shows its response to the server's
         // challenge, and finishes once the server side has entered that code.
         [Fact]
         public void MutualAuthenticationShowsTheResponseAndFinishesWhenTheServerConfirms()
         {
-            byte[] cert = new X509Certificate2(Path.Combine(Stands.Root, "stubs/run/server/tls/server.crt")).RawData;
-            using (var main = Screen(new Token(Encoding.ASCII.GetBytes("12345678901234567890"), cert) { CustomerId = "fabrikam-4711(alice)", TokenSerial = "200000000001" }))
+            using (var main = MutualAuthScreen("stubs/run/server/tls/server.crt"))
             {
-                var handle = main.Handle;
                 var label = (Control)Member(main, "token_label");
-                var thread = new Thread(() => typeof(MainScreen).GetMethod("MutualAuthThread", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(main, null)) { IsBackground = true };
-                thread.Start();
                 var info = (Control)Member(main, "info_label");
                 for (int i = 0; i < 200 && !(info.Text.EndsWith("Token Ready") && Regex.IsMatch(label.Text, "^[0-9]{6}$")); i++) { Application.DoEvents(); Thread.Sleep(50); }
                 Assert.Matches("^[0-9]{6}$", label.Text);
@@ -450,12 +456,9 @@ namespace Server.Tests
         [Fact]
         public void MutualAuthenticationRefusesAReplyNotSignedWithTheCertificatesKey()
         {
-            byte[] cert = new X509Certificate2(Path.Combine(Stands.Root, "stubs/run/server/tls/ca.crt")).RawData;
-            using (var main = Screen(new Token(Encoding.ASCII.GetBytes("12345678901234567890"), cert) { CustomerId = "fabrikam-4711(alice)", TokenSerial = "200000000001" }))
+            using (var main = MutualAuthScreen("stubs/run/server/tls/ca.crt"))
             {
-                var handle = main.Handle;
                 var info = (Control)Member(main, "info_label");
-                new Thread(() => typeof(MainScreen).GetMethod("MutualAuthThread", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(main, null)) { IsBackground = true }.Start();
                 for (int i = 0; i < 200 && !info.Text.EndsWith("Error!") && !info.Text.EndsWith("Token Ready"); i++) { Application.DoEvents(); Thread.Sleep(50); }
                 Assert.Equal("Mutual Auth: Error!", info.Text);
                 Assert.DoesNotMatch("^[0-9]{6}$", ((Control)Member(main, "token_label")).Text);
