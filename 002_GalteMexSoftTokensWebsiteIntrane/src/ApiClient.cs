@@ -398,7 +398,6 @@ namespace GalteMex.SoftTokens.Website.Intranet
                                 Stream respStream = resp.GetResponseStream();
 
                                 byte[] respBytes = ReadStream(respStream);
-                                resp.Close();
                                 // The response is decoded as ASCII, so any non-ASCII byte becomes '?'.
                                 return Encoding.ASCII.GetString(respBytes);
                             }
