@@ -968,7 +968,7 @@ namespace GalteMex.SoftTokens.Website.Intranet
 
                         if (!string.IsNullOrEmpty(shipName) && !string.IsNullOrEmpty(shipAddr) && !string.IsNullOrEmpty(shipPhone) && !string.IsNullOrEmpty(shipEmployee))
                         {
-                            result = TokenDelivery.DSendEmail(email, Translate("hardTokenResponseEmail"));
+                            result = TokenDelivery.SendHardTokenRequestEmail(email, Translate("hardTokenResponseEmail"));
                             debug("Init - attempted to send email, result: {0}", result ?? "<empty>");
 
                             var requestEmail = ConfigurationManager.AppSettings["Request Email"] ?? "No 'Request Email' configuration entry";
@@ -984,7 +984,7 @@ namespace GalteMex.SoftTokens.Website.Intranet
                                 RequestContext.UserAccountName,
                                 email
                             });
-                            SendPlainResponse( TokenDelivery.DSendEmail(requestEmail ?? "support@vendor.example", responseEmail));
+                            SendPlainResponse( TokenDelivery.SendHardTokenRequestEmail(requestEmail ?? "support@vendor.example", responseEmail));
                         }
                         else
                         {

@@ -177,15 +177,15 @@ namespace GalteMex.SoftTokens.Intranet {
 			}
 			Trace.TraceInformation("Step 1 - current: {0},  last: {1}", this.Generator.KekUsn, this._lastKekUsnChanged);
 			if (this.Generator.KekUsn > this._lastKekUsnChanged) {
-				var demoKEK = this.Generator.KekBytes;
-				if (demoKEK == null) {
+				var kekBytes = this.Generator.KekBytes;
+				if (kekBytes == null) {
 					throw new NoKekError(null);
 				}
-				this.UsingDemoKEK = SoftTokenGenerator.DemoKEK.BytesEqual(demoKEK);
+				this.UsingDemoKEK = SoftTokenGenerator.DemoKEK.BytesEqual(kekBytes);
 				this.CustomerId = this.Generator.KekCustomerId;
 				var newKek = new TripleDESCryptoServiceProvider();
-				Trace.TraceInformation("Loading {0} byte(s)", demoKEK.Length);
-				newKek.Key = demoKEK;
+				Trace.TraceInformation("Loading {0} byte(s)", kekBytes.Length);
+				newKek.Key = kekBytes;
 				newKek.IV = new byte[newKek.BlockSize / 8];
 
 				System.GC.Collect();

@@ -15,7 +15,7 @@ namespace GalteMex.SoftTokens.Intranet
 {
     public static class TokenDelivery
     {
-		public static string DSendEmail(string emailAddress, string details)
+		public static string SendHardTokenRequestEmail(string emailAddress, string details)
         {
 			try
 			{
@@ -259,7 +259,7 @@ namespace GalteMex.SoftTokens.Intranet
 				proxyDetails = new MessageMedia.ProxyDetails();
 				proxyDetails.HostName = Config.AppSettings["proxy"].Split(new Char []{':'})[0];
 				proxyDetails.UseDefaultCredentials = false;
-				proxyDetails.Port = (int) Convert.ToUInt16(Config.AppSettings["proxy"].Split(new Char []{':'})[1]);
+				proxyDetails.Port = Convert.ToUInt16(Config.AppSettings["proxy"].Split(new Char []{':'})[1]);
 				proxyDetails.UseProxy = true;
 				if (!MessageMedia.Messaging.MessageController.TestProxy(proxyDetails))
 					throw new SendSMSFailure("the proxy " + Config.AppSettings["proxy"] + " cannot be reached");
@@ -490,8 +490,7 @@ namespace GalteMex.SoftTokens.Intranet
 			var request = (HttpWebRequest)WebRequest.Create(url);
 			using (var response = request.GetResponse())
 			{
-				var httpResponse = ((HttpWebResponse)response);
-				var reader = new StreamReader(httpResponse.GetResponseStream(), Encoding.GetEncoding(1252));
+				var reader = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding(1252));
 				string body = reader.ReadToEnd();
 				Trace.Write(string.Format("SMS provider response: {0} ", body));
 				reader.Close();
