@@ -339,7 +339,7 @@ namespace GalteMex.SoftTokens.Website.Intranet
         /// <summary>
         /// Actually call the API.  It returns a strign containing the response as-is.  It's expected this is in JSON format.
         /// </summary>
-        private static string APICallInner(string function, Dictionary<string, string> arguments, APIMethodType methodType, Boolean bServerIndex)
+        private static string APICallInner(string function, Dictionary<string, string> arguments, APIMethodType methodType, Boolean failover)
         {
 			// Sends one request to one server; bWebException is true only for a WebException, and
 			// other failures come back as an "Exception: ..." string.
@@ -361,12 +361,11 @@ namespace GalteMex.SoftTokens.Website.Intranet
                         Boolean first = false;
                         foreach (String key in arguments.Keys)
                         {
-                            String Key = key;
                             // The first argument is preceded by '?', the rest by '&'; keys and
                             // values are URL-escaped and a null value is sent empty.
                             urlBuilder.Append((first) ? '&' : '?');
                             first = true;
-                            urlBuilder.Append(Uri.EscapeDataString(Key) + "=" + Uri.EscapeDataString(arguments[Key] ?? String.Empty));
+                            urlBuilder.Append(Uri.EscapeDataString(key) + "=" + Uri.EscapeDataString(arguments[key] ?? String.Empty));
                         }
 							
                         WebRequest request;
@@ -424,8 +423,7 @@ namespace GalteMex.SoftTokens.Website.Intranet
 
 							foreach (String key in arguments.Keys)
 							{
-								String Key = key;
-								arg.Add(Key, arguments[Key]);
+								arg.Add(key, arguments[key]);
 							}
 
 							try
@@ -460,7 +458,7 @@ namespace GalteMex.SoftTokens.Website.Intranet
             // first set it up for failover, but normally we are only accessing 1 server (or all down)
             int start = (ApiClient.CurrentServer == int.MaxValue) ? 0 : ApiClient.CurrentServer;
 
-            if (!bServerIndex)
+            if (!failover)
             {
                 // Non-failover calls use the current server only; no other server is tried.
                 String server = ApiConfig.Servers[start];
@@ -509,13 +507,13 @@ namespace GalteMex.SoftTokens.Website.Intranet
             bool foundMessage = false;
             // The returned text always contains "WebException", which ParseApiJson treats as a
             // transport failure and maps to null.
-            string addr = string.Format("WebException for server {0}: ", server);
+            string message = string.Format("WebException for server {0}: ", server);
 
             //Lets Try to get some more details for th webexception
             if (!string.IsNullOrEmpty(ex.Message))
             {
-                addr += ex.Message;
-                addr += " ";
+                message += ex.Message;
+                message += " ";
                 foundMessage = true;
             }
             if (ex.Response != null && ex.Response is HttpWebResponse)
@@ -529,15 +527,15 @@ namespace GalteMex.SoftTokens.Website.Intranet
                         string someErrorDetails = reader.ReadToEnd();
                         if (!string.IsNullOrEmpty(someErrorDetails)) 
                         {
-                            addr += someErrorDetails;
+                            message += someErrorDetails;
                             foundMessage = true;
                         }
                     }
                 }
             }
 
-            if (!foundMessage) addr += "no description";
-            return addr;
+            if (!foundMessage) message += "no description";
+            return message;
         }
 
         /// <summary>
@@ -621,20 +619,20 @@ namespace GalteMex.SoftTokens.Website.Intranet
         private static string ParseJSONKey(String JSONString, ref int readIndex)
         {
             int start = JSONString.IndexOf('"', readIndex);
-            int end, temp;
+            int end, bracket;
             int brace = JSONString.IndexOf('{', readIndex);
-            temp = JSONString.IndexOf('[', readIndex);
+            bracket = JSONString.IndexOf('[', readIndex);
 
             if (start == -1) throw new FormatException("Invalid JSON String - No Key Start");
             if (brace != -1 && brace < start) throw new FormatException("Invalid JSON String - Brace before Key");
-            if (temp != -1 && temp < start) throw new FormatException("Invalid JSON String - Bracket before Key");
+            if (bracket != -1 && bracket < start) throw new FormatException("Invalid JSON String - Bracket before Key");
             start++;
             end = JSONString.IndexOf('"', start);
             brace = JSONString.IndexOf('{', start);
-            temp = JSONString.IndexOf('[', start);
+            bracket = JSONString.IndexOf('[', start);
             if (end == -1) throw new FormatException("Invalid JSON String - No Key End");
             if (brace != -1 && brace < start) throw new FormatException("Invalid JSON String - Brace inside Key");
-            if (temp != -1 && temp < start) throw new FormatException("Invalid JSON String - Bracket inside Key");
+            if (bracket != -1 && bracket < start) throw new FormatException("Invalid JSON String - Bracket inside Key");
 
             string key = JSONString.Substring(start, end - start);
             readIndex = end + 1;
@@ -644,23 +642,23 @@ namespace GalteMex.SoftTokens.Website.Intranet
         private static string ParseJSONValue(String JSONString, ref int readIndex)
         {
             int start = JSONString.IndexOf('"', readIndex);
-            int end, temp;
+            int end, bracket;
             int brace = JSONString.IndexOf('{', readIndex);
-            temp = JSONString.IndexOf('[', readIndex);
+            bracket = JSONString.IndexOf('[', readIndex);
 
             if (start == -1) throw new FormatException("Invalid JSON String - No Value Start");
             // A '[' or '{' before the next quote marks a nested value, which is returned whole,
             // brackets included, as raw text.
-            if ((temp != -1 && temp < start) || (brace != -1 && brace < start))
+            if ((bracket != -1 && bracket < start) || (brace != -1 && brace < start))
             {
 				// This value is an array/nested JSON (uses [] or {} containers rather than ".."
 				char left, right;
 				int outindex;
-                if (temp != -1 && (temp < brace || brace == -1))
+                if (bracket != -1 && (bracket < brace || brace == -1))
                 {
                     left = '[';
                     right = ']';
-                    outindex = temp;
+                    outindex = bracket;
                 }
                 else
                 {

@@ -38,7 +38,7 @@ namespace GalteMex.SoftTokens.Website.Intranet
             {
                 // Replace swaps every copy of the tag, so a repeated tag is handled on its first
                 // match and later matches find nothing left to change.
-                item = item.Replace(match.Value, Translate(match.Groups[1].Value).ToString());
+                item = item.Replace(match.Value, Translate(match.Groups[1].Value));
             }
 
             return item;
@@ -50,8 +50,8 @@ namespace GalteMex.SoftTokens.Website.Intranet
             {
                 // A blank key, a missing key or a non-string resource all give an empty string, so
                 // an unknown tag just vanishes from the page.
-                string GetValue = string.IsNullOrWhiteSpace(key) ? string.Empty : HttpContext.GetGlobalResourceObject(ResourceFileName_s, key) as string;
-                return (GetValue ?? string.Empty);
+                string value = string.IsNullOrWhiteSpace(key) ? string.Empty : HttpContext.GetGlobalResourceObject(ResourceFileName_s, key) as string;
+                return (value ?? string.Empty);
             }
             catch (System.Resources.MissingManifestResourceException)
             {

@@ -30,7 +30,7 @@ namespace GalteMex.SoftTokens.Website.Intranet
         private const string ACTION_V5 = "version5";
         private const string ACTION_FEEDBACK_YES = "feedback-yes";
         private const string ACTION_FEEDBACK_NO = "feedback-no";
-        private const string ACTION_AUTOMAGIC = "autotoken";
+        private const string ACTION_AUTOTOKEN = "autotoken";
         private const string ACTION_MANAGE = "manage";
         private const string ACTION_LOGIN = "login";
         private const string ACTION_DISPLAYQRCODE = "display-qrcode";
@@ -517,7 +517,7 @@ namespace GalteMex.SoftTokens.Website.Intranet
 
                         debug("Init- finished processing sms");
                     }
-                    else if (action == ACTION_AUTOMAGIC)
+                    else if (action == ACTION_AUTOTOKEN)
                     {
                         debug("Performing ACTION_AUTO");
 
@@ -850,8 +850,8 @@ namespace GalteMex.SoftTokens.Website.Intranet
                         }
                         else if (action.StartsWith("manage-unassign"))
                         {
-                            var toke = action.Substring("manage-unassign-".Length);
-                            if (RequestContext.Unassign(toke))
+                            var serial = action.Substring("manage-unassign-".Length);
+                            if (RequestContext.Unassign(serial))
                             {
                                 repManage.Message = Translate("unassignOk");
                                 repManage.Result = true; }
@@ -861,8 +861,8 @@ namespace GalteMex.SoftTokens.Website.Intranet
                         }
                         else if (action.StartsWith("manage-enable"))
                         {
-                            var toke = action.Substring("manage-enable-".Length);
-                            if (RequestContext.Enable(toke))
+                            var serial = action.Substring("manage-enable-".Length);
+                            if (RequestContext.Enable(serial))
                             {
                                 repManage.Message = Translate("enableOk"); 
                                 repManage.Result = true; }
@@ -872,8 +872,8 @@ namespace GalteMex.SoftTokens.Website.Intranet
                         }
                         else if (action.StartsWith("manage-disable"))
                         {
-                            var toke = action.Substring("manage-disable-".Length);
-                            if (RequestContext.Disable(toke, " "))
+                            var serial = action.Substring("manage-disable-".Length);
+                            if (RequestContext.Disable(serial, " "))
                             {
                                 repManage.Message = Translate("disableOk");
                                 repManage.Result = true; }
@@ -894,9 +894,6 @@ namespace GalteMex.SoftTokens.Website.Intranet
                         }
                         else if (action.StartsWith("manage-changeid"))
                         {
-                            var cid = action.Substring("manage-changeid".Length);
-                            var idSid = cid.Split(' ');
-
                             repManage.Message = RequestContext.UserAccountName;
                             repManage.Result = true;
                         }

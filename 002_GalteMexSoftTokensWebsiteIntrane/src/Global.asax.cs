@@ -46,7 +46,7 @@ namespace GalteMex.SoftTokens.Website.Intranet
 			// the result is stored in an int.
 			int pinMaxLength = Convert.ToInt16(System.Configuration.ConfigurationManager.AppSettings["Token Max Pin Length"] ?? "8");
 			int pinMinLength = Convert.ToInt16(System.Configuration.ConfigurationManager.AppSettings["Token Min Pin Length"] ?? "4");
-			bool appUseInternalDatabase = Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings["Manage User"] ?? "false");
+			bool userManageAvailable = Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings["Manage User"] ?? "false");
 			bool userEmailEditable = Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings["Email editable"] ?? "false");
 			bool userPhoneNumberEditable = Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings["Phone number editable"] ?? "false");
 			bool userPinAllowed = Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings["Enable PIN"] ?? "true");
@@ -56,8 +56,8 @@ namespace GalteMex.SoftTokens.Website.Intranet
 			// A PIN cannot be required when PINs are disabled, so "Require PIN" only counts while
 			// "Enable PIN" is true.
 			userPinRequired = (userPinAllowed) ? userPinRequired : false;
-			bool webserviceApiClientURL = !String.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["external URL"]);
-			bool api2URL = !String.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["v5 URL"]);
+			bool oldProvisioningAvailable = !String.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["external URL"]);
+			bool v5ProvisioningAvailable = !String.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["v5 URL"]);
 			bool enableManagement = Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings["Enable Management"] ?? "false");
 			bool enableHardTokenRequest = Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings["Enable Hard Token Requests"] ?? "false");
 			string proxyHost = System.Configuration.ConfigurationManager.AppSettings["proxyHost"];
@@ -81,9 +81,9 @@ namespace GalteMex.SoftTokens.Website.Intranet
 			
 			// The value "test" skips building the global state, so every page request calls Start
 			// again, while ApiConfig is still parsed.
-			if (externalURL != "test") Application ["global state"] = new GlobalContext(softTokensEnabled, hardTokensEnabled, appUseInternalDatabase, emailConfigOK, smsEnabled, 
+			if (externalURL != "test") Application ["global state"] = new GlobalContext(softTokensEnabled, hardTokensEnabled, userManageAvailable, emailConfigOK, smsEnabled, 
 				userEmailEditable, userPhoneNumberEditable, userPinAllowed, userPinRequired, allowTokenUnassign, backHome,
-				webserviceApiClientURL, api2URL, proxyHost, enableManagement, enableHardTokenRequest, fullDomain, resetPinlifeTime, authMode, numericPasswordEnabled, pinMaxLength, pinMinLength);
+				oldProvisioningAvailable, v5ProvisioningAvailable, proxyHost, enableManagement, enableHardTokenRequest, fullDomain, resetPinlifeTime, authMode, numericPasswordEnabled, pinMaxLength, pinMinLength);
 
 			// This runs only after every earlier check has passed, so a failed start-up leaves
 			// ApiConfig unparsed.

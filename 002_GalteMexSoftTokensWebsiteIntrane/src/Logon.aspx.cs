@@ -52,9 +52,6 @@ namespace GalteMex.SoftTokens.Website.Intranet
         private bool groupMembershipCheckFailed = false;
         public string CompanyName;
 
-        private List<string> keys = null;             
-        private List<string> k2 = null;
-        
         private IGlobalContext globalState;
 
         /// <summary>
@@ -483,16 +480,16 @@ namespace GalteMex.SoftTokens.Website.Intranet
                             currentlyLoggedOn = true;
                             // 20 random bytes become a 28-character Base64 handle. That handle is
                             // the application-state key, and it goes encrypted into the cookie.
-                            byte[] handleB = new byte[20];
+                            byte[] handleBytes = new byte[20];
                             using (System.Security.Cryptography.RNGCryptoServiceProvider rng = new System.Security.Cryptography.RNGCryptoServiceProvider())
                             {
-                                rng.GetBytes(handleB);
+                                rng.GetBytes(handleBytes);
                             }
                             // The stamp lives in application memory only, so sessions are lost on
                             // an application restart and are not shared between servers.
-                            Application.Contents[Convert.ToBase64String(handleB)] =
+                            Application.Contents[Convert.ToBase64String(handleBytes)] =
                               new userStamp(UTCtime(), logonUser);
-                            HttpCookie c = new HttpCookie("logonHandle", BasePage.EncryptCookie(Convert.ToBase64String(handleB)));
+                            HttpCookie c = new HttpCookie("logonHandle", BasePage.EncryptCookie(Convert.ToBase64String(handleBytes)));
                             Response.AppendCookie(c);
                             currentlyLoggedOn = true;
                             logonUserWithDomain = logonUser;

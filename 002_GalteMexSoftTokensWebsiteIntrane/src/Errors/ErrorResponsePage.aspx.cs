@@ -136,7 +136,7 @@ namespace GalteMex.SoftTokens.Website.Intranet.Errors
             }
         }
 
-        public Boolean IsII5or6
+        public Boolean IsIIS5or6
         {
             get
             {
