@@ -79,7 +79,7 @@ namespace DesktopSoftToken
             ICryptoTransform keyEnc = bV5 ? TokenEncryptorAlgoV5.CreateEncryptor(aesKey, IV) : TokenEncryptorAlgo.CreateEncryptor(aesKey, IV);
 
             //Token Seed is Always 160-bits, Create a new array of data of length = multiple of 16 bytes = 128-bits (the block size)
-            int ivLength = 128 / 8;
+            int ivLength = BLOCK_SIZE / 8;
             byte[] data = new byte[(tokenSeed.Length + 2) / ivLength * ivLength + ivLength];
             byte[] addition = new byte[data.Length - tokenSeed.Length];
             Array.Copy(tokenSeed, data, tokenSeed.Length);
@@ -180,8 +180,8 @@ namespace DesktopSoftToken
             if (bV5)
             {
                 //Returning rounded block size, as both 128 and 256 are legal in AES.
-                var AESBlockSize = TokenEncryptorAlgoV5.LegalKeySizes.Min(x => x.MinSize);
-                byte[] key = pdKeyGen.GetBytes(AESBlockSize / 8);
+                var keySize = TokenEncryptorAlgoV5.LegalKeySizes.Min(x => x.MinSize);
+                byte[] key = pdKeyGen.GetBytes(keySize / 8);
 
 
                 return key;
@@ -231,22 +231,22 @@ namespace DesktopSoftToken
 
             //Reduce the hash to a value from 0 - 2^32 (this step needs to happen seperately, as state to the computer what values are being computed where)
             //cut off the mostsignificant byte (it becomes 0x7xxx, so the 7 is removed)
-                int bytenumber_res = hash[offset] & 0x7f;
+                int truncatedHash = hash[offset] & 0x7f;
                 
             //next multiply the truncated hash value by 2^8, or 256.
-                bytenumber_res <<= 8;
-                bytenumber_res += hash[offset + 1];
+                truncatedHash <<= 8;
+                truncatedHash += hash[offset + 1];
                 
             //next multiply the truncated hash value by 2^16
-                bytenumber_res <<= 8;
-                bytenumber_res += hash[offset + 2];
+                truncatedHash <<= 8;
+                truncatedHash += hash[offset + 2];
                 
             //next multiply the truncated hash value by 2^24, or 16777216
-                bytenumber_res <<= 8;
-                bytenumber_res += hash[offset + 3];
+                truncatedHash <<= 8;
+                truncatedHash += hash[offset + 3];
                 
             //Get a 6 digit value, by taking the modulus by 1000000.
-            string otp = (bytenumber_res % 1000000).ToString("D6");
+            string otp = (truncatedHash % 1000000).ToString("D6");
 
             return otp;
         }
@@ -265,22 +265,22 @@ namespace DesktopSoftToken
 
             //Reduce the hash to a value from 0 - 2^32 (this step needs to happen seperately, as state to the computer what values are being computed where)
             //cut off the mostsignificant byte (it becomes 0x7xxx, so the 7 is removed)
-                int bytenumber_res = hash[offset] & 0x7f;
+                int truncatedHash = hash[offset] & 0x7f;
                 
             //next multiply the truncated hash value by 2^8, or 256.
-                bytenumber_res <<= 8;
-                bytenumber_res += hash[offset + 1];
+                truncatedHash <<= 8;
+                truncatedHash += hash[offset + 1];
                 
             //next multiply the truncated hash value by 2^16
-                bytenumber_res <<= 8;
-                bytenumber_res += hash[offset + 2];
+                truncatedHash <<= 8;
+                truncatedHash += hash[offset + 2];
                 
             //next multiply the truncated hash value by 2^24, or 16777216
-                bytenumber_res <<= 8;
-                bytenumber_res += hash[offset + 3];
+                truncatedHash <<= 8;
+                truncatedHash += hash[offset + 3];
                 
             //Get a 6 digit value, by taking the modulus by 1000000.
-            string otp = (bytenumber_res % 1000000).ToString("D6");
+            string otp = (truncatedHash % 1000000).ToString("D6");
 
             return otp;
         }

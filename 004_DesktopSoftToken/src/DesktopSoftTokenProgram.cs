@@ -18,7 +18,6 @@ namespace DesktopSoftToken
     static class DesktopSoftTokenProgram
     {
         #region Constant data
-        private static readonly byte a = 97;
         internal static readonly string TOKEN_JSON = "token.json";
         internal static readonly string V5_EXTENSION = ".v5";
         
@@ -35,7 +34,7 @@ namespace DesktopSoftToken
         /// Provides an initial token. If no Token can be retrieved via any other means,
         /// a token containing this seed will be provided.
         /// </summary>
-        internal static readonly byte[] TEST_TOKEN_SEED = { a, a, a, a, a, a, (byte)'b' };
+        internal static readonly byte[] TEST_TOKEN_SEED = { (byte)'a', (byte)'a', (byte)'a', (byte)'a', (byte)'a', (byte)'a', (byte)'b' };
 
         /// <summary>
         /// Provides a default gradient for default colors. 
@@ -167,8 +166,8 @@ namespace DesktopSoftToken
         internal static void deleteToken(string dir)
         {
                 //read all the file names.
-                string[] podFiles = Util.Store.GetFileNames(dir + "/*");
-                foreach (String s in podFiles)
+                string[] fileNames = Util.Store.GetFileNames(dir + "/*");
+                foreach (String s in fileNames)
                 {
                     Util.Store.DeleteFile(dir + "/" + s);
                 }
@@ -288,13 +287,13 @@ namespace DesktopSoftToken
             if (cryptoProvider == null)
                 cryptoProvider = new RSACryptoServiceProvider(2048, new CspParameters() { Flags = CspProviderFlags.NoPrompt });
             
-            RSAParameters CSKey = cryptoProvider.ExportParameters(false);
+            RSAParameters publicKey = cryptoProvider.ExportParameters(false);
 
-            byte[] data = new byte[8 + CSKey.Modulus.Length + CSKey.Exponent.Length];
-            Array.Copy(BitConverter.GetBytes(CSKey.Modulus.Length), 0, data, 0, 4);
-            Array.Copy(BitConverter.GetBytes(CSKey.Exponent.Length), 0, data, 4, 4);
-            Array.Copy(CSKey.Modulus, 0, data, 8, CSKey.Modulus.Length);
-            Array.Copy(CSKey.Exponent, 0, data, 8 + CSKey.Modulus.Length, CSKey.Exponent.Length);
+            byte[] data = new byte[8 + publicKey.Modulus.Length + publicKey.Exponent.Length];
+            Array.Copy(BitConverter.GetBytes(publicKey.Modulus.Length), 0, data, 0, 4);
+            Array.Copy(BitConverter.GetBytes(publicKey.Exponent.Length), 0, data, 4, 4);
+            Array.Copy(publicKey.Modulus, 0, data, 8, publicKey.Modulus.Length);
+            Array.Copy(publicKey.Exponent, 0, data, 8 + publicKey.Modulus.Length, publicKey.Exponent.Length);
 
             string encodedData = Util.URLencode(data);
 
@@ -310,12 +309,8 @@ namespace DesktopSoftToken
             }
             catch (Exception e)
             {
-                if (e != null)
-                {
-                    worked = false;
-                    return e.Message;
-                }
-                throw;
+                worked = false;
+                return e.Message;
             }
         }
 
@@ -345,15 +340,15 @@ namespace DesktopSoftToken
                     }
 
                     string accountName = "Fabrikam";
-                    String getToken = Util.LoadURL(BASE_PROVISIONING_URL + "?type=device&action=done&id=" + id);
+                    String doneResponse = Util.LoadURL(BASE_PROVISIONING_URL + "?type=device&action=done&id=" + id);
                     ResponseObject responseObject;
                     try
                     {
-                        getToken = getToken.Replace("\\\"", "\"");
-                        getToken = getToken.Replace("\"{\"", "{\"");
-                        getToken = getToken.Replace("}\"}", "}}");
+                        doneResponse = doneResponse.Replace("\\\"", "\"");
+                        doneResponse = doneResponse.Replace("\"{\"", "{\"");
+                        doneResponse = doneResponse.Replace("}\"}", "}}");
 
-                        responseObject = JsonConvert.DeserializeObject<ResponseObject>(getToken);
+                        responseObject = JsonConvert.DeserializeObject<ResponseObject>(doneResponse);
                         accountName = responseObject.CustomerId + "(" + responseObject.userName + ")";
                     }
                     catch (Exception)
@@ -495,7 +490,7 @@ namespace DesktopSoftToken
                 if (File.Exists(Path.GetTempPath() + "Data"))
                 {
                     string themeDir = GetThemeDirectory(CustomerID);
-                    ZipFile zip1 = new ZipFile(Path.GetTempPath() + "Data");
+                    ZipFile zip = new ZipFile(Path.GetTempPath() + "Data");
                     if (!Directory.Exists(Path.GetDirectoryName(themeDir)))
                     {
                         Directory.CreateDirectory(themeDir);
@@ -503,7 +498,7 @@ namespace DesktopSoftToken
                     
                     try
                     {
-                        zip1.ExtractAll(themeDir);
+                        zip.ExtractAll(themeDir);
                     }
                     catch (Exception e)
                     {
@@ -516,7 +511,7 @@ namespace DesktopSoftToken
                     }
                     finally
                     {
-                        zip1.Dispose();
+                        zip.Dispose();
                     }
                                             
 

@@ -51,7 +51,7 @@ namespace DesktopSoftToken
         private MenuItem TokenManagementItem;
         private MenuItem TimeCheckMenuItem;
         private MenuItem AboutMenuItem;
-        private MenuItem SettingMenuScreen;
+        private MenuItem SettingMenuItem;
 
         private Thread timerThread;
         private Thread timeCheckThread;
@@ -354,9 +354,9 @@ namespace DesktopSoftToken
             this.StartPosition = FormStartPosition.CenterScreen;
 
             actionButton.Click += new EventHandler(activateButtonHandler);
-            pictureBox2.MouseDoubleClick += new MouseEventHandler(this.DoubleClickCopyHander);
-            pictureBox1.MouseDoubleClick += new MouseEventHandler(this.DoubleClickCopyHander);
-            token_label.MouseDoubleClick += new MouseEventHandler(this.DoubleClickCopyHander);
+            pictureBox2.MouseDoubleClick += new MouseEventHandler(this.DoubleClickCopyHandler);
+            pictureBox1.MouseDoubleClick += new MouseEventHandler(this.DoubleClickCopyHandler);
+            token_label.MouseDoubleClick += new MouseEventHandler(this.DoubleClickCopyHandler);
 
             // Fade out text effect
             mValue = 255;
@@ -378,7 +378,7 @@ namespace DesktopSoftToken
             ChangePasswordMenuItem = new MenuItem("Change Token Access Password", ChangePasswordHandler);
             TimeCheckMenuItem = new MenuItem("Check time", TimeCheckHandler);
             AboutMenuItem = new MenuItem("About", AboutHandler);
-            SettingMenuScreen = new MenuItem("Settings", SettingHandler);
+            SettingMenuItem = new MenuItem("Settings", SettingHandler);
 
             trayMenu.MenuItems.Add("New Token", LoadTokenHandler);
             trayMenu.MenuItems.Add(ClipboardMenuItem);
@@ -387,7 +387,7 @@ namespace DesktopSoftToken
             trayMenu.MenuItems.Add(ChangePasswordMenuItem);
             trayMenu.MenuItems.Add(TimeCheckMenuItem);
             trayMenu.MenuItems.Add(AboutMenuItem);
-            trayMenu.MenuItems.Add(SettingMenuScreen);
+            trayMenu.MenuItems.Add(SettingMenuItem);
             trayMenu.MenuItems.Add("Exit", OnExit);
 
             if (Environment.OSVersion.Platform == PlatformID.Win32NT
@@ -467,8 +467,6 @@ namespace DesktopSoftToken
 
         private void TimeCheckThread()
         {
-            Stream dateStream = null;
-            StreamReader dateReader = null;
             String timeResult = null;
             long? newOffset = null;
             try
@@ -499,14 +497,6 @@ namespace DesktopSoftToken
             catch (Exception)
             {
                 timeResult = "Using computer time";
-            }
-            finally
-            {
-                // Cleanup
-                if (dateReader != null)
-                    dateReader.Close();
-                if (dateStream != null)
-                    dateStream.Close();
             }
 
             // Display result
@@ -804,7 +794,7 @@ namespace DesktopSoftToken
 
                 if (result.StartsWith("s"))
                 {
-                    String[] response2 = result.Substring(1).Split(' ');
+                    String[] reply = result.Substring(1).Split(' ');
 
                     X509Certificate2 cert = new X509Certificate2(DesktopSoftTokenProgram.CurrentToken.Cert);
                     PublicKey key = cert.PublicKey;
@@ -812,7 +802,7 @@ namespace DesktopSoftToken
                     SHA1 sha1 = System.Security.Cryptography.SHA1.Create();
                     // The server signs the app's challenge with its certificate's key; any other reply is refused.
                     if (!rsa.VerifyHash(sha1.ComputeHash(DesktopSoftTokenProgram.CurrentToken.challenge, 0, DesktopSoftTokenProgram.CurrentToken.challenge.Length),
-                        CryptoConfig.MapNameToOID("SHA1"), Util.URLdecode(response2[0])))
+                        CryptoConfig.MapNameToOID("SHA1"), Util.URLdecode(reply[0])))
                     {
                         DesktopSoftTokenProgram.CurrentToken.state = MutualState.ERROR;
                         if (!bClosing)
@@ -820,7 +810,7 @@ namespace DesktopSoftToken
                         return;
                     }
                     DesktopSoftTokenProgram.CurrentToken.state = MutualState.TOKEN_READY;
-                    DesktopSoftTokenProgram.CurrentToken.challenge = Util.URLdecode(response2[1]);
+                    DesktopSoftTokenProgram.CurrentToken.challenge = Util.URLdecode(reply[1]);
                     break;
                 }
                 else
@@ -1104,7 +1094,7 @@ namespace DesktopSoftToken
             }
         }
 
-        private void DoubleClickCopyHander(object sender, EventArgs e)
+        private void DoubleClickCopyHandler(object sender, EventArgs e)
         {
             Clipboard.SetDataObject(token_label.Text);
             fade_label.Text = "OTP copied"; // added text fade out to the logo
@@ -1144,9 +1134,9 @@ namespace DesktopSoftToken
                 }
             }
 
-            String messt = String.Format("Please send an email to your technical support personnel and attach the file located at: {0}", path);
+            String message = String.Format("Please send an email to your technical support personnel and attach the file located at: {0}", path);
             
-            MessageBox.Show(messt);
+            MessageBox.Show(message);
         }
 
         private void OnFormClosing(object sender, FormClosingEventArgs e)

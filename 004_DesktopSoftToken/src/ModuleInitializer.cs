@@ -6,14 +6,12 @@ namespace DesktopSoftToken
 {
     internal static class ModuleInitializer
     {
-        private static ResolveEventHandler ah;
-
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void SetHandler()
         {
             // Resolves DotNetZip and Newtonsoft.Json from embedded resources when normal probing
             // fails; the handler must be attached before either library is first touched.
-            AppDomain.CurrentDomain.AssemblyResolve += (ResolveEventHandler)((sender, args) =>
+            AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
             {
                 // Matching is a substring test on the full assembly name, so any version or
                 // culture of these libraries resolves to the embedded copy.
@@ -35,7 +33,7 @@ namespace DesktopSoftToken
                     }
                 // Returning null lets the runtime keep failing normally for any other assembly.
                 return null;
-            });
+            };
         }
     }
 }

@@ -174,19 +174,19 @@ namespace DesktopSoftToken
         {
             // Change object based on password
 
-            bool unable_process;
+            bool unableProcess;
             // A null oldPassword skips decryption and yields the plain initial seed, which is how
             // the first password gets set.
-            byte[] key = GetDecryptedSeed(oldPassword, out unable_process);
-            if (unable_process == true)
+            byte[] key = GetDecryptedSeed(oldPassword, out unableProcess);
+            if (unableProcess == true)
                 return false;
 
             byte[] salt = Salt;
             byte[] iv = IV;
             // Salt and IV are passed by ref so the crypto routine can create them when they are
             // still null.
-            byte[] byte_array = Crypto.encryptTokenKey(key, password, ref salt, ref iv, V5);
-            if (byte_array == null)
+            byte[] encryptedSeed = Crypto.encryptTokenKey(key, password, ref salt, ref iv, V5);
+            if (encryptedSeed == null)
                 return false;
 
             // Stored only after encryption succeeds, so a failure leaves the old salt, IV and seed
@@ -194,7 +194,7 @@ namespace DesktopSoftToken
             Salt = salt;
             IV = iv;
 
-            EncryptedSeed = ProtectedData.Protect(byte_array, IV,
+            EncryptedSeed = ProtectedData.Protect(encryptedSeed, IV,
                                                       DataProtectionScope.CurrentUser);
 
             // Drops the plain seed once it is encrypted, so only the protected form gets
@@ -221,17 +221,17 @@ namespace DesktopSoftToken
                 // may itself be null.
                 if (EncryptedSeed != null && password != null)
                 {
-                    byte[] array = ProtectedData.Unprotect(EncryptedSeed, IV,
+                    byte[] unprotectedSeed = ProtectedData.Unprotect(EncryptedSeed, IV,
                                                          DataProtectionScope.CurrentUser);
-                    byte[] byte_array = Crypto.decryptTokenKey(array, password, Salt, IV, V5);
-                    if (byte_array == null)
+                    byte[] seed = Crypto.decryptTokenKey(unprotectedSeed, password, Salt, IV, V5);
+                    if (seed == null)
                         return null;
 
                     byte[] hash;
                     if (Environment.OSVersion.Version.Major < 6)
-                        hash = new SHA256Managed().ComputeHash(byte_array);
+                        hash = new SHA256Managed().ComputeHash(seed);
                     else
-                        hash = new SHA256CryptoServiceProvider().ComputeHash(byte_array);
+                        hash = new SHA256CryptoServiceProvider().ComputeHash(seed);
                     // Last two hash bytes as four hex digits, e.g. bytes 0x0A and 0xFF give
                     // "0aff".
                     KeyHash = string.Format("{0:x2}{1:x2}", hash[hash.Length - 2], hash[hash.Length - 1]);
@@ -247,7 +247,7 @@ namespace DesktopSoftToken
                         bool success = false;
                         try
                         {
-                            byte[] reencrypted = Crypto.encryptTokenKey(byte_array, password, ref salt, ref iv, true);
+                            byte[] reencrypted = Crypto.encryptTokenKey(seed, password, ref salt, ref iv, true);
                             if (reencrypted != null)
                             {
                                 String content;
@@ -285,7 +285,7 @@ namespace DesktopSoftToken
                     }
 
 
-                    return byte_array;
+                    return seed;
                 }
                 else
                     return InitialUnencryptedSeed;
