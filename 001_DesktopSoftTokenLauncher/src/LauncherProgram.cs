@@ -22,7 +22,7 @@ namespace DesktopSoftTokenLauncher
         public const string OSXElevateLauncher = "elevate_launch_updater.sh";
         const string OSXMonoRuntime = "/Library/Frameworks/Mono.framework/Versions/Current/bin/mono";
         public const string UnixApplicationDirectory = "/usr/local/bin/GalteMex";
-        const int counter = 20;        
+        const int updateCheckInterval = 20;        
 
         [DllImport("libc")]
         static extern int uname(IntPtr buf);
@@ -192,8 +192,7 @@ namespace DesktopSoftTokenLauncher
                 request.Proxy = null;
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 {
-                    bool bValid = response.StatusCode == HttpStatusCode.OK;
-                    return bValid;
+                    return response.StatusCode == HttpStatusCode.OK;
                 }
             }
             catch (Exception e)
@@ -240,7 +239,7 @@ namespace DesktopSoftTokenLauncher
                 // The count is read before it is incremented, so checks happen when the stored
                 // value is 20, 40, 60 and so on. For example, a fresh install reads 0 and skips,
                 // and the launch that reads 20 checks. A count of 0 never triggers a check.
-                bCheck = counterValue > 0 && counterValue % counter == 0;
+                bCheck = counterValue > 0 && counterValue % updateCheckInterval == 0;
             }
 
             if (bCheck == false)
