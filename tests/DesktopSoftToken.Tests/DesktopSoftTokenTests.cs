@@ -111,7 +111,6 @@ namespace DesktopSoftToken.Tests
             Settings.Default.ProxyPort = port;
         }
 
-        // Job 1
         [Fact]
         public void NoStoredTokenStartsInInitialiseMode()
         {
@@ -121,7 +120,7 @@ namespace DesktopSoftToken.Tests
                 Assert.Equal("initialize", Field(main, "mode"));
         }
 
-        // Job 2: the seed opens with the right password only; OTPs are HOTP over 30-second steps.
+        // The seed opens with the right password only; OTPs are HOTP over 30-second steps.
         [Fact]
         public void StoredTokenGivesOtpsOnlyForTheRightPassword()
         {
@@ -145,7 +144,6 @@ namespace DesktopSoftToken.Tests
             }
         }
 
-        // Job 3
         [Fact]
         public void ChangePasswordReplacesTheOldOne()
         {
@@ -172,7 +170,7 @@ namespace DesktopSoftToken.Tests
             Assert.Equal(Seed, Open("alice", "new"));
         }
 
-        // Job 4: two tokens listed; deleting the current one falls back to the no-token state.
+        // Two tokens listed; deleting the current one falls back to the no-token state.
         [Fact]
         public void TokenManagementListsAndDeletes()
         {
@@ -199,7 +197,7 @@ namespace DesktopSoftToken.Tests
             Assert.Empty(DesktopSoftTokenProgram.getTokenNames());
         }
 
-        // Job 5: saved settings; LoadURL goes through the proxy; serverTime moves the OTP counter.
+        // Saved settings; LoadURL goes through the proxy; serverTime moves the OTP counter.
         [Fact]
         public void SettingsAreSavedAndUsed()
         {
@@ -238,7 +236,7 @@ namespace DesktopSoftToken.Tests
             }
         }
 
-        // Job 6 (About) and the FileVersion the launcher compares.
+        // About, and the FileVersion the launcher compares.
         [Fact]
         public void AboutShowsProductAndVersion()
         {
@@ -246,7 +244,7 @@ namespace DesktopSoftToken.Tests
                 Assert.Contains("Version 5.1.0.0", ((Label)Field(about, "productLabel")).Text);
         }
 
-        // Job 7: an older-format file is rewritten in the V5 format on the first right password.
+        // An older-format file is rewritten in the V5 format on the first right password.
         [Fact]
         public void OlderFormatTokenIsUpgradedOnTheRightPassword()
         {
@@ -308,7 +306,7 @@ namespace DesktopSoftToken.Tests
             Assert.False(Util.GetFipsMode());
         }
 
-        // Job 8: installing (the installer object is built) keeps the tokens; uninstalling empties the store.
+        // Installing (the installer object is built) keeps the tokens; uninstalling empties the store.
         [Fact]
         public void UninstallEmptiesTheTokenStore()
         {
@@ -333,7 +331,7 @@ namespace DesktopSoftToken.Tests
             }
         }
 
-        // Job 9 (the app's side): GetCode sends the RSA public key, PollToken unwraps the seed
+        // GetCode sends the RSA public key, PollToken unwraps the seed
         // and takes the password settings of the "done" answer.
         [Fact]
         public void ProvisioningUnwrapsTheSeedFromTheServer()

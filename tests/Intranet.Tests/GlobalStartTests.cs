@@ -18,7 +18,7 @@ namespace Intranet.Tests
                 Site.Call(typeof(Global), "Start", app);
         }
 
-        // Job 5: neither e-mail nor SMS configured keeps the InvalidStateException; the next start
+        // Neither e-mail nor SMS configured keeps the InvalidStateException; the next start
         // tries again and succeeds once a delivery method exists.
         [Fact]
         public void Start_WithoutEmailOrSms_ThrowsEachTime_UntilOneIsConfigured()

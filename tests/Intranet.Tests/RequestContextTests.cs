@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Intranet.Tests
 {
-    /// <summary>Job 8 and the rules under the jobs: RequestContext called directly (behind the licence gate),
+    /// <summary>Token delivery and the rules under the site's flows: RequestContext called directly (behind the licence gate),
     /// built as the site builds it (Global.Start from web.config's settings, the user from a logon stamp).</summary>
     [Collection("directory")]
     public class RequestContextTests : IDisposable
@@ -76,7 +76,7 @@ namespace Intranet.Tests
         }
 
         [Fact]
-        public void Job8_LinkByEmail_LandsInThePickupFolder_WithTheDirectorysSubject()
+        public void LinkByEmail_LandsInThePickupFolder_WithTheDirectorysSubject()
         {
             var rc = As("alice");
             string mail = NewMail(() => rc.SendAppDownloadLink(DeliveryMethod.Email, UserSelectedDeviceType.Android, "1357", null, false));
@@ -92,7 +92,7 @@ namespace Intranet.Tests
         [InlineData("messagemedia", "MessageMedia username", "u", "MessageMedia password", "p", "MessageMedia endpoint", "{gw}mm")]
         [InlineData("hosted", "SMS Hosted customer id", "fab", "SMS Hosted server", "{gw}hosted/")]
         [InlineData("sli", "SMS SLI provider link prefix", "{gw}sli")]
-        public void Job8_LinkBySms_EachRouteReachesItsGateway(string route, params string[] keysAndValues)
+        public void LinkBySms_EachRouteReachesItsGateway(string route, params string[] keysAndValues)
         {
             using (var gw = new Gateway())
             using (Site.Settings(keysAndValues.Select(v => v.Replace("{gw}", gw.Url)).ToArray()))
@@ -105,7 +105,7 @@ namespace Intranet.Tests
         }
 
         [Fact]
-        public void Job8_LinkBySmsThroughAnEmailGateway()
+        public void LinkBySmsThroughAnEmailGateway()
         {
             using (Site.Settings("SMS via Email", "{0}@sms.fabrikam.example"))
             {
@@ -116,7 +116,7 @@ namespace Intranet.Tests
         }
 
         [Fact]
-        public void Job8_QrCodePng_DecodesToTheTokenLink()
+        public void QrCodePng_DecodesToTheTokenLink()
         {
             string png = As("alice").CreateTokenLinkAsQRCodeBase64(UserSelectedDeviceType.Android, "", 250, 250, 0);
             using (var bmp = new Bitmap(new MemoryStream(Convert.FromBase64String(png))))

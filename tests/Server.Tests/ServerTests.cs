@@ -247,7 +247,7 @@ namespace Server.Tests
             Stands.StartSite();
         }
 
-        // Job 1: step one answers otp for a user holding tokens, password otherwise; his current OTP signs in, a wrong one not.
+        // Step one answers otp for a user holding tokens, password otherwise; his current OTP signs in, a wrong one not.
         [Fact]
         public void AdaptiveLogonAsksTokenHoldersForTheirCurrentOtp()
         {
@@ -261,7 +261,7 @@ namespace Server.Tests
             Assert.True(Stands.SignIn(new CookieContainer(), "bob", "Bob-pass1", "password"));
         }
 
-        // Job 2: two successive codes of an unassigned hard token assign it (FindToken, Verify, AssignToken); unknown codes do not.
+        // Two successive codes of an unassigned hard token assign it (FindToken, Verify, AssignToken); unknown codes do not.
         [Fact]
         public void AutotokenAssignsTheHardTokenWhoseCodesAreGiven()
         {
@@ -314,7 +314,7 @@ namespace Server.Tests
             return (Token)Stands.Call(Program, "PollToken", rsa, code);
         }
 
-        // Job 3: GetCode, the signed-in user's version5 on the site (RequestContext.SendDataEncrypted), PollToken; the
+        // GetCode, the signed-in user's version5 on the site (RequestContext.SendDataEncrypted), PollToken; the
         // token's OTP then signs its user in. A second provisioning for the same account gets its own theme and serial.
         [Fact]
         public void DesktopTokenProvisionedThroughTheSiteSignsItsUserIn()
@@ -373,7 +373,7 @@ namespace Server.Tests
             return field.GetValue(main);
         }
 
-        // Job 4: with "Use the server's time" on, the OTPs come from the server's clock (the offset Check time found).
+        // With "Use the server's time" on, the OTPs come from the server's clock (the offset Check time found).
         [Fact]
         public void WithServerTimeTheOtpsFollowTheServersClock()
         {
@@ -435,7 +435,7 @@ namespace Server.Tests
             return main;
         }
 
-        // Job 5: a stored token with a certificate: the app sends its challenge, shows its response to the server's
+        // A stored token with a certificate: the app sends its challenge, shows its response to the server's
         // challenge, and finishes once the server side has entered that code.
         [Fact]
         public void MutualAuthenticationShowsTheResponseAndFinishesWhenTheServerConfirms()
@@ -481,7 +481,7 @@ namespace Server.Tests
 
 namespace Server.Tests
 {
-    // Job 6: the launcher against the update folder, with the application installed in /usr/local/bin/GalteMex.
+    // The launcher against the update folder, with the application installed in /usr/local/bin/GalteMex.
     [Collection("stand-ins")]
     public class LauncherTests : IClassFixture<Stands>
     {

@@ -55,15 +55,15 @@ namespace Intranet.Tests
         public void Dispose() { if (started) Run("stop"); }
     }
 
-    /// <summary>The test-mode jobs, tried over HTTP as the page's client does: form fields,
+    /// <summary>The test-mode actions, tried over HTTP as the page's client does: form fields,
     /// X-Requested-With and the session id from the page, cookies kept.</summary>
-    public class SiteJobsTests : IClassFixture<RunningSite>
+    public class TestModeSiteTests : IClassFixture<RunningSite>
     {
         private readonly RunningSite site;
         private readonly CookieContainer cookies = new CookieContainer();
         private readonly HttpClient http;
 
-        public SiteJobsTests(RunningSite site)
+        public TestModeSiteTests(RunningSite site)
         {
             this.site = site;
             http = new HttpClient(new HttpClientHandler { CookieContainer = cookies }) { BaseAddress = new Uri(site.Url), Timeout = TimeSpan.FromMinutes(2) };
@@ -84,7 +84,7 @@ namespace Intranet.Tests
         private static KeyValuePair<string, string> Kv(string k, string v) => new KeyValuePair<string, string>(k, v);
 
         [Fact]
-        public void Job1_DefaultShowsFlags_PathInfoChangesThem()
+        public void DefaultShowsFlags_PathInfoChangesThem()
         {
             string page = Get("Default.aspx");
             Assert.Contains("<b id=\"userName\">Test Token</b>", page);
@@ -108,13 +108,13 @@ namespace Intranet.Tests
         [InlineData("", "feedback-no", "textFeedback", "no", "{\"Result\":true,\"Message\":\"Feedback received.\"}")]
         [InlineData("", "manage-disable-S1", "", "", "{\"Result\":false,\"Message\":\"Unable to complete the action.\"}")]  // management is off in test mode
         [InlineData("/sms_available/false", "sms", "mobile", "0499", "{\"Result\":false,\"Message\":\"Unable to complete the action.\"}")]
-        public void Job2_EachActionAnswersAsTheTestContextMakesIt(string pathInfo, string action, string field, string value, string json)
+        public void EachActionAnswersAsTheTestContextMakesIt(string pathInfo, string action, string field, string value, string json)
         {
             Assert.Equal(json, Post("Default.aspx" + pathInfo, action, null, field, value));
         }
 
         [Fact]
-        public void Job2_MailSendsBothMessages()
+        public void MailSendsBothMessages()
         {
             string mailDir = Path.Combine(site.Root, "stubs/run/site/mail");
             var before = Directory.GetFiles(mailDir).Length;
@@ -128,7 +128,7 @@ namespace Intranet.Tests
         }
 
         [Fact]
-        public void Job2_LogoutClearsTheCookies()
+        public void LogoutClearsTheCookies()
         {
             Get("Default.aspx");
             Assert.NotEmpty(cookies.GetCookies(http.BaseAddress).Cast<Cookie>());
@@ -138,13 +138,13 @@ namespace Intranet.Tests
         }
 
         [Fact]
-        public void Job3_WrongSessionIdIsRefused()
+        public void WrongSessionIdIsRefused()
         {
             Assert.Equal("{\"Result\":false,\"Message\":\"Your session has changed; please reload the page.\"}", Post("Default.aspx", "feedback-yes", "not-the-session"));
         }
 
         [Fact]
-        public void Job4_UnknownActionSaysUnableToComplete()
+        public void UnknownActionSaysUnableToComplete()
         {
             Assert.Equal("{\"Result\":false,\"Message\":\"Unable to complete the action.\"}", Post("Default.aspx", "no-such-action"));
         }

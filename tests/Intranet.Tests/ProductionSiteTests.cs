@@ -6,14 +6,14 @@ using Xunit;
 
 namespace Intranet.Tests
 {
-    /// <summary>Jobs 1-7 over HTTP on the site in production mode (web.config) over the directory stand-in.</summary>
+    /// <summary>The site's flows over HTTP in production mode (web.config) over the directory stand-in.</summary>
     [Collection("directory")]
-    public class ProductionJobsTests
+    public class ProductionSiteTests
     {
         private readonly ProductionSite site;
         private readonly Browser b;
 
-        public ProductionJobsTests(ProductionSite site)
+        public ProductionSiteTests(ProductionSite site)
         {
             this.site = site;
             b = new Browser(site);
@@ -23,16 +23,16 @@ namespace Intranet.Tests
 
         private string Text(string page) => System.Text.RegularExpressions.Regex.Replace(page, "<[^>]*>", "");
 
-        /// <summary>On a copy of its own, so that the other jobs never meet its error pages.</summary>
+        /// <summary>On a copy of its own, so that the other tests never meet its error pages.</summary>
         [Fact]
-        public void Job1_NoKekAndDirectoryDown_ShowTheirErrorPages()
+        public void NoKekAndDirectoryDown_ShowTheirErrorPages()
         {
-            using (var own = new OwnSite()) Job1(new Browser(own));
+            using (var own = new OwnSite()) ShowErrorPages(new Browser(own));
         }
 
         private sealed class OwnSite : RunningSite { public OwnSite() : base("production", 8070) { } }
 
-        private void Job1(Browser b)
+        private void ShowErrorPages(Browser b)
         {
             Assert.Equal("", b.Logon("alice", "Alice-pass1"));
             long usn = long.Parse(Dir.Get(Dir.Config, "galtemexKEKUsn"));
@@ -55,7 +55,7 @@ namespace Intranet.Tests
         }
 
         [Fact]
-        public void Job2_DomainLogon_ChecksPasswordAndGroup_ThenDefaultShowsTheUser()
+        public void DomainLogon_ChecksPasswordAndGroup_ThenDefaultShowsTheUser()
         {
             var r = b.Get("Default.aspx");
             Assert.Equal(HttpStatusCode.Found, r.StatusCode);
@@ -72,7 +72,7 @@ namespace Intranet.Tests
         }
 
         [Fact]
-        public void Job3_ContactDetails_UpdateTheDirectory_AllFieldsRequired()
+        public void ContactDetails_UpdateTheDirectory_AllFieldsRequired()
         {
             Assert.Equal("", b.Logon("FABRIKAM\\dave", "Dave-pass1"));
             string[] fields = { "txtUserFirstName", "David", "txtUserLastName", "Dunne", "txtUserEmailAddress", "dave@fabrikam.example", "txtUserPhoneNumber", "0400 111 222", "txtUserWorkPhoneNumber", "02 9999 0000" };
@@ -87,7 +87,7 @@ namespace Intranet.Tests
         }
 
         [Fact]
-        public void Job4_Default_FlagsFromWebConfig_LicenceRefusesProvisioning()
+        public void Default_FlagsFromWebConfig_LicenceRefusesProvisioning()
         {
             Assert.Equal("", b.Logon("alice", "Alice-pass1"));
             string page = b.Page();
@@ -98,7 +98,7 @@ namespace Intranet.Tests
         }
 
         [Fact]
-        public void Job5_ManageActions_ChangeTheUsersTokensInTheDirectory()
+        public void ManageActions_ChangeTheUsersTokensInTheDirectory()
         {
             Assert.Equal("", b.Logon("alice", "Alice-pass1"));
             Assert.Contains("\\u0027id\\u0027:\\u0027200000000004\\u0027,\\u0027type\\u0027:\\u0027TOTP\\u0027,\\u0027isDisabled\\u0027:\\u0027False\\u0027,\\u0027user\\u0027:\\u0027alice\\u0027", b.Act("manage-get"));
@@ -115,7 +115,7 @@ namespace Intranet.Tests
         }
 
         [Fact]
-        public void Job6_HardTokenRequest_MailsTheUserAndTheHelpDesk()
+        public void HardTokenRequest_MailsTheUserAndTheHelpDesk()
         {
             Assert.Equal("", b.Logon("alice", "Alice-pass1"));
             var before = Directory.GetFiles(site.MailDir).ToList();
@@ -128,7 +128,7 @@ namespace Intranet.Tests
         }
 
         [Fact]
-        public void Job7_LoginAction_RefusesWrongPassword_ElseAsksTheServiceForTheOtp()
+        public void LoginAction_RefusesWrongPassword_ElseAsksTheServiceForTheOtp()
         {
             Assert.Equal("", b.Logon("alice", "Alice-pass1"));
             Assert.Equal("{\"Result\":false,\"Message\":\"Invalid user name or password.\"}", b.Act("login", "username", "bob", "password", "Alice-pass1", "otp", "123456"));
