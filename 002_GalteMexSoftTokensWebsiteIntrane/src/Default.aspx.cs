@@ -787,10 +787,10 @@ namespace GalteMex.SoftTokens.Website.Intranet
 
                         var installFlag = (Request.Form.Get("installFlag") == "1");
                         RequestContext.SubmitFeedback(installFlag, feedbackText + "\n\nMobile Device: " + feedbackText2);
-                        var rep2 = new SendResponse();
-                        rep2.Message = "Feedback received.";
-                        rep2.Result = true;
-                        SendJsonResponse(rep2);
+                        var rep = new SendResponse();
+                        rep.Message = "Feedback received.";
+                        rep.Result = true;
+                        SendJsonResponse(rep);
                         debug("Init - finished processing feedback_no");
                     }
                     else if (action==ACTION_V5)
@@ -799,15 +799,15 @@ namespace GalteMex.SoftTokens.Website.Intranet
                         var id = Request.Form.Get("code");
                         debug("Got the id: {0}", id ?? "no id");
 
-                        var rep4 = new SendResponse();
+                        var rep = new SendResponse();
 
                         debug("Sending encrypted data with PIN length: {0}", Request.Params["PIN2"] == null ? "<empty>" : Request.Params["PIN2"].Length.ToString());
-                        rep4.Message = RequestContext.SendDataEncrypted(id, Request.Params["pin2"], this);
-                        debug("rep.Message: {0}", rep4.Message ?? "<empty>");
+                        rep.Message = RequestContext.SendDataEncrypted(id, Request.Params["pin2"], this);
+                        debug("rep.Message: {0}", rep.Message ?? "<empty>");
 
-                        rep4.Result = rep4.Message.StartsWith("s");
-                        rep4.Message = rep4.Message.Substring(1);
-                        SendJsonResponse(rep4);
+                        rep.Result = rep.Message.StartsWith("s");
+                        rep.Message = rep.Message.Substring(1);
+                        SendJsonResponse(rep);
                         debug("Init - finished processing v5");
                     }
                     else if (action.StartsWith(ACTION_MANAGE) && ManagementEnabled)
@@ -992,8 +992,8 @@ namespace GalteMex.SoftTokens.Website.Intranet
                     else
                     {
                         debug("Init - action ignored: {0}", action ?? "<empty>");
-                        var rep3 = new SendResponse { Result = false, Message = Translate("unableCompleteAction") };
-                        SendJsonResponse(rep3);
+                        var rep = new SendResponse { Result = false, Message = Translate("unableCompleteAction") };
+                        SendJsonResponse(rep);
                     }
                 }
                 else

@@ -173,10 +173,10 @@ namespace GalteMex.SoftTokens.Website.Intranet
                     }
 
                     Trace.Write("Validating group membership");
-                    bool isMember2 = user.IsMemberOf(group);
-                    Trace.Write("Finished validating group membership: " + isMember2.ToString());
+                    bool isDirectMember = user.IsMemberOf(group);
+                    Trace.Write("Finished validating group membership: " + isDirectMember.ToString());
 
-                    return isMember2;
+                    return isDirectMember;
                 }
                 catch (Exception outerExc)
                 {

@@ -78,14 +78,12 @@ namespace GalteMex.SoftTokens.Website.Intranet
         /// </summary>
         public IEnumerable<IToken> getTokens()
         {
-            var l = new List<IToken>();
-            return l;
+            return new List<IToken>();
         }
 
         public IEnumerable<IToken> getTokensGroupable()
         {
-            var l = new List<IToken>();
-            return l;
+            return new List<IToken>();
         }
 
         public List<GroupUserTokens> getUserTokensInGroup(GroupPrincipal parGroupPrincipal)
