@@ -667,26 +667,26 @@ namespace GalteMex.SoftTokens.Website.Intranet
                     outindex = brace;
                 }
                 int count = 1;
-                int start2 = outindex + 1;
+                int searchFrom = outindex + 1;
                 // Counts only the chosen bracket kind, so the other kind inside, or a bracket
                 // inside a quoted string, is not matched.
                 while (count > 0)
                 {
-                    start = JSONString.IndexOf(left, start2);
-                    end = JSONString.IndexOf(right, start2);
+                    start = JSONString.IndexOf(left, searchFrom);
+                    end = JSONString.IndexOf(right, searchFrom);
 
-					// find the brace (left or right) that is positioned first after [start2]
+					// find the brace (left or right) that is positioned first after [searchFrom]
                     if (start != -1 && (start < end || end == -1))
                     {
 						// if it's an opened brace (i.e. "{", increase our unclosed brace count and continue looking for more braces to look at as we have left the previous brace open)
                         count++;
-                        start2 = start + 1;
+                        searchFrom = start + 1;
                     }
                     else if (end != -1)
                     {
 						// if it's a closed brace (i.e "}", decrease out unclosed brace count and continue looking for more braces to look at as we have (potentially) closed a previous brace in this case
                         count--;
-                        start2 = end + 1;
+                        searchFrom = end + 1;
                     }
                     else
                     {
@@ -696,7 +696,7 @@ namespace GalteMex.SoftTokens.Website.Intranet
                 }
                 // end points just past the closing bracket, so the substring runs from the opening
                 // bracket to the closing one.
-                end = start2;
+                end = searchFrom;
                 start = outindex;
                 readIndex = end;
             }

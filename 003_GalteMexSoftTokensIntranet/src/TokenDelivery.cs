@@ -223,10 +223,10 @@ namespace GalteMex.SoftTokens.Intranet
 			string messageMediaUsername = Config.AppSettings["MessageMedia username"];
 			string messageMediaPassword = Config.AppSettings["MessageMedia password"];
 			
-			string url2 = "<" + appDownloadURL + ">";
+			string bracketedURL = "<" + appDownloadURL + ">";
 			string text = Config.AppSettings["SMS body"];
-			text = text.Replace("<[URL]>", url2);
-			text = text.Replace("[URL]", url2);
+			text = text.Replace("<[URL]>", bracketedURL);
+			text = text.Replace("[URL]", bracketedURL);
 			
 			if (text.Length > SMS_MAX_CHARS)
 				throw new Exception(string.Format("SMS text '{0}' is too long and the https:// link could be broken up into multiple messages.. The current limit is {1} characters.", text, SMS_MAX_CHARS));
