@@ -511,11 +511,10 @@ namespace DesktopSoftToken
                             serverOffset = newOffset;
 
                         info_label.Text = timeResult;
-                        // Restart the display loop so the new codes are shown from the current step.
-                        if (mode == "generating" && DesktopSoftTokenProgram.CurrentToken.Cert == null)
-                            TokenGeneratedMode();
-                        else
-                            generateOTP();
+                        generateOTP();
+                        // The new codes start at the current step: the one on screen is not shown again, the next tick shows the next step's.
+                        if (tokenCache.Count > 0 && tokenCache[0] == token_label.Text)
+                            tokenCache.RemoveAt(0);
                     }));
                 }
             }

@@ -388,7 +388,7 @@ namespace Server.Tests
             }
         }
 
-        // The first Generate checks the time: the current step's code is shown, the next step's is the next in line.
+        // The first Generate checks the time: the current step's code is shown, the next step's is the next in line, and the display loop goes on.
         [Fact]
         public void AfterTheTimeCheckTheCurrentStepsCodeIsShown()
         {
@@ -398,11 +398,13 @@ namespace Server.Tests
             {
                 var handle = main.Handle;
                 main.TokenGeneratedMode();
+                var loop = Member(main, "timerThread");
                 var info = (Control)Member(main, "info_label");
                 var otps = new Func<List<string>>(() => (List<string>)Member(main, "tokenCache"));
                 for (int i = 0; i < 200 && !(info.Text.StartsWith("Using") && otps().Count == 4); i++) { Application.DoEvents(); Thread.Sleep(50); }
                 Assert.Equal(Stands.Otp(seed), ((Control)Member(main, "token_label")).Text);
                 Assert.Equal(Stands.Otp(seed, 1), otps()[0]);
+                Assert.Same(loop, Member(main, "timerThread"));
             }
         }
 
