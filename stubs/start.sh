@@ -4,8 +4,8 @@
 #   stand-in (stubs/server, port 8081) and nginx on 80/443 for mobile.fabrikam.example,
 #   mobile.galtemex.example and updates.example.
 # It makes a throwaway CA and server certificate under stubs/run/server/tls (never committed), trusts the
-# CA for Mono (user store of the user running it), maps the three host names to 127.0.0.1 in /etc/hosts
-# and fills the update folder from the built WindowsSoftToken.exe.
+# CA in Mono's machine store (written as root, so that every user of the machine trusts it), maps the
+# three host names to 127.0.0.1 in /etc/hosts and fills the update folder from the built WindowsSoftToken.exe.
 # Environment: TIME_OFFSET (seconds added to the server's clock, default 0), NEWEST_VERSION (content of
 # newestVersion.txt, default the built app's file version), SERVER_PORT (default 8081).
 set -e
@@ -34,7 +34,7 @@ if [ ! -f "$RUN/tls/server.crt" ]; then
   openssl x509 -req -in "$RUN/tls/server.csr" -CA "$RUN/tls/ca.crt" -CAkey "$RUN/tls/ca.key" -CAcreateserial \
     -days 30 -extfile "$RUN/tls/san.ext" -out "$RUN/tls/server.crt" 2>/dev/null
 fi
-TRUST=${HOME}/.config/.mono/new-certs/Trust
+TRUST=/usr/share/.mono/new-certs/Trust
 mkdir -p "$TRUST"
 cp "$RUN/tls/ca.crt" "$TRUST/$(openssl x509 -hash -noout -in "$RUN/tls/ca.crt").0"
 
