@@ -35,8 +35,6 @@ start() {
   fi
   [ -f "$SINK" ] || dotnet build "$HERE/smtp/SmtpSink.csproj" -v q -nologo
   mkdir -p "$RUN/tmp" "$RUN/home/.config/.mono" "$MAIL"
-  # The site's HOME is its own; Mono's trusted certificates (the stand-in CA of stubs/start.sh) are the user's.
-  [ -d "$HOME/.config/.mono/new-certs" ] && ln -sfn "$HOME/.config/.mono/new-certs" "$RUN/home/.config/.mono/new-certs"
   if [ "$SITE_MODE" = test ] && ! kill -0 "$(cat "$RUN/fastcgi.pid" 2>/dev/null)" 2>/dev/null; then
     rm -rf "$SITE" && cp -r "$SRC" "$SITE"
     sed -i 's#<add key="external URL" value="[^"]*"#<add key="external URL" value="test"#' "$SITE/web.config"
