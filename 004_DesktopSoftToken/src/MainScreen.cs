@@ -511,10 +511,14 @@ namespace DesktopSoftToken
                             serverOffset = newOffset;
 
                         info_label.Text = timeResult;
+                        String nextInLine = tokenCache.Count > 0 ? tokenCache[0] : null;
                         generateOTP();
-                        // The new codes start at the current step: the one on screen is not shown again, the next tick shows the next step's.
-                        if (tokenCache.Count > 0 && tokenCache[0] == token_label.Text)
+                        // The new codes start at the current step: if its code is not the next in line (its tick has passed, or the clock changed) it is shown now, else the next tick shows it.
+                        if (tokenCache.Count > 0 && tokenCache[0] != nextInLine)
+                        {
+                            token_label.Text = tokenCache[0];
                             tokenCache.RemoveAt(0);
+                        }
                     }));
                 }
             }

@@ -388,7 +388,7 @@ namespace Server.Tests
             }
         }
 
-        // The first Generate checks the time: the current step's code is shown, the next step's is the next in line, and the display loop goes on.
+        // The first Generate checks the time: the loop's first codes come from a clock 300 s behind the server's; after the check the server's current step's code is shown, the next step's is the next in line, and the display loop goes on.
         [Fact]
         public void AfterTheTimeCheckTheCurrentStepsCodeIsShown()
         {
@@ -397,6 +397,7 @@ namespace Server.Tests
             using (var main = Screen(new Token(seed) { CustomerId = "fabrikam-4711(alice)" }))
             {
                 var handle = main.Handle;
+                Member(main, "serverOffset", (long?)-300);
                 main.TokenGeneratedMode();
                 var loop = Member(main, "timerThread");
                 var info = (Control)Member(main, "info_label");
