@@ -511,10 +511,11 @@ namespace DesktopSoftToken
                             serverOffset = newOffset;
 
                         info_label.Text = timeResult;
-                        String nextInLine = tokenCache.Count > 0 ? tokenCache[0] : null;
+                        // None is next in line while the loop has shown no code of its list: its first tick, still to come, shows the new list's first code.
+                        String nextInLine = tokenCache.Count > 0 && tokenCache.Count < numberOfTokensCached ? tokenCache[0] : null;
                         generateOTP();
                         // The new codes start at the current step: if its code is not the next in line (its tick has passed, or the clock changed) it is shown now, else the next tick shows it.
-                        if (tokenCache.Count > 0 && tokenCache[0] != nextInLine)
+                        if (nextInLine != null && tokenCache[0] != nextInLine)
                         {
                             token_label.Text = tokenCache[0];
                             tokenCache.RemoveAt(0);

@@ -409,6 +409,24 @@ namespace Server.Tests
             }
         }
 
+        // A check that answers before the loop's first tick (the loop's first codes made, none shown) leaves the current step's code first in line, for that tick to show.
+        [Fact]
+        public void ACheckBeforeTheLoopsFirstTickLeavesItTheCurrentStepsCode()
+        {
+            byte[] seed = Encoding.ASCII.GetBytes("12345678901234567890");
+            while (DateTime.UtcNow.Second % 30 > 25) Thread.Sleep(500);
+            using (var main = Screen(new Token(seed) { CustomerId = "fabrikam-4711(alice)" }))
+            {
+                var handle = main.Handle;
+                Member(main, "serverOffset", (long?)-300);
+                typeof(MainScreen).GetMethod("generateOTP", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(main, null);
+                var check = new Thread(() => typeof(MainScreen).GetMethod("TimeCheckThread", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(main, null));
+                check.Start();
+                while (!check.Join(50)) Application.DoEvents();
+                Assert.Equal(Stands.Otp(seed), ((List<string>)Member(main, "tokenCache"))[0]);
+            }
+        }
+
         // Change password starts the display loop again and stops the one that ran.
         [Fact]
         public void ChangePasswordLeavesOneDisplayLoop()
